@@ -54,7 +54,7 @@ namespace SolnoNia.Server
         }
 
         /// <summary>Player record, creating one on first contact.</summary>
-        public PlayerData Player(string id, string name)
+        public PlayerData Player(string id, string name = null)
         {
             if (!Data.Players.TryGetValue(id, out PlayerData record))
             {

@@ -21,6 +21,7 @@ namespace UnityEngine
         internal static readonly List<GameObject> Roots = new List<GameObject>();
         internal static readonly List<Object> DestroyQueue = new List<Object>();
         internal static readonly List<Coroutine> Coroutines = new List<Coroutine>();
+        internal static readonly HashSet<GameObject> Kept = new HashSet<GameObject>();
         private static readonly Dictionary<(Type, string), MethodInfo> Methods = new Dictionary<(Type, string), MethodInfo>();
 
         /// <summary>Every root object in the scene, for the host and tests to look through.</summary>
@@ -51,13 +52,14 @@ namespace UnityEngine
             foreach (var o in queued) Object.DestroyImmediate(o);
         }
 
-        /// <summary>Destroys every object and resets the clock, so a new game starts from an empty scene.</summary>
+        /// <summary>Destroys every object but those kept by Object.DontDestroyOnLoad and resets the clock, so a new
+        /// game starts from an empty scene.</summary>
         public static void Reset()
         {
-            foreach (var g in Roots.ToList()) g.DestroyNow();
-            Roots.Clear();
+            Kept.RemoveWhere(g => g.Destroyed);
+            foreach (var g in Roots.ToList()) if (!Kept.Contains(g)) g.DestroyNow();
             DestroyQueue.Clear();
-            Coroutines.Clear();
+            Coroutines.RemoveAll(c => c.Owner.Destroyed);
             Time.time = 0;
             Time.frameCount = 0;
         }

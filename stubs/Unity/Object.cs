@@ -46,6 +46,13 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>Keeps a root object (and its children) when Frame.Reset empties the scene for a new world.</summary>
+        public static void DontDestroyOnLoad(Object target)
+        {
+            var go = target is Component c ? c.gameObject : target as GameObject;
+            if (go != null) Frame.Kept.Add(go.transform.root.gameObject);
+        }
+
         public static T Instantiate<T>(T original) where T : Object => (T)Copy(original, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Copy(original, parent);
 
@@ -292,6 +299,8 @@ namespace UnityEngine
 
     public class AsyncOperation
     {
-        public bool isDone { get; internal set; }
+        // Volatile: a web request finishes on another thread.
+        private volatile bool _isDone;
+        public bool isDone { get => _isDone; internal set => _isDone = value; }
     }
 }

@@ -85,8 +85,8 @@ namespace SolnoNia.Client
                     foreach (var p in Config.Profiles) p.FillDefaults();
                     ConfigVersion++;
                     Log.Info($"Received config: {Config.Profiles.Count} NPC profiles");
-                    if (string.IsNullOrEmpty(NpcHammer.SelectedProfile) && Config.Profiles.Count > 0)
-                        NpcHammer.SelectedProfile = Config.Profiles[0].Id;
+                    if (string.IsNullOrEmpty(Npc.NpcHammer.SelectedProfile) && Config.Profiles.Count > 0)
+                        Npc.NpcHammer.SelectedProfile = Config.Profiles[0].Id;
                     BuffRegistry.Apply(Config.Buffs);
                     TerritoryClient.OnConfig();
                     WritClient.ReportKeys(true);

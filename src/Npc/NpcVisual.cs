@@ -204,16 +204,16 @@ namespace SolnoNia.Npc
         {
             var a = profile.Look;
             vis.SetModel(modelIndex);
-            vis.SetHelmetItem(Hash(a.Helmet));
-            vis.SetChestItem(Hash(a.Chest));
-            vis.SetLegItem(Hash(a.Legs));
-            vis.SetShoulderItem(Hash(a.Cape), 0, 1);
-            vis.SetLeftItem(Hash(a.LeftHand), 0, 1);
-            vis.SetRightItem(Hash(a.RightHand), 1);
-            vis.SetLeftBackItem(Hash(a.LeftBack), 0, 1);
-            vis.SetRightBackItem(Hash(a.RightBack), 1);
-            vis.SetHairItem(Hash(a.Hair));
-            vis.SetBeardItem(Hash(a.Beard));
+            vis.SetHelmetItem(Prefab(a.Helmet));
+            vis.SetChestItem(Prefab(a.Chest));
+            vis.SetLegItem(Prefab(a.Legs));
+            vis.SetShoulderItem(Prefab(a.Cape), 0);
+            vis.SetLeftItem(Prefab(a.LeftHand), 0);
+            vis.SetRightItem(Prefab(a.RightHand));
+            vis.SetLeftBackItem(Prefab(a.LeftBack), 0);
+            vis.SetRightBackItem(Prefab(a.RightBack));
+            vis.SetHairItem(Prefab(a.Hair));
+            vis.SetBeardItem(Prefab(a.Beard));
             if (TryColor(a.HairColor, out var hair)) vis.SetHairColor(Utils.ColorToVec3(hair));
             if (TryColor(a.SkinColor, out var skin)) vis.SetSkinColor(Utils.ColorToVec3(skin));
 
@@ -221,7 +221,8 @@ namespace SolnoNia.Npc
             if (pose >= 0 && built.Has("crafting")) built.Animator.SetInteger("crafting", Mathf.Clamp(pose, 0, 3));
         }
 
-        private static int Hash(string prefab) => string.IsNullOrWhiteSpace(prefab) ? 0 : prefab.Trim().GetStableHashCode();
+        // VisEquipment's setters take the prefab name ("" = nothing).
+        private static string Prefab(string prefab) => string.IsNullOrWhiteSpace(prefab) ? "" : prefab.Trim();
 
         private static bool TryColor(string hex, out Color color)
         {

@@ -20,6 +20,6 @@ namespace BepInEx.Logging
         public void LogError(object data) => Write("Error", data);
         public void LogDebug(object data) => Write("Debug", data);
 
-        private void Write(string level, object data) => Console.WriteLine($"[{level,-7}:{SourceName}] {data}");
+        private void Write(string level, object data) => System.Console.WriteLine($"[{level,-7}:{SourceName}] {data}");
     }
 }

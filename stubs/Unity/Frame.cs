@@ -52,16 +52,15 @@ namespace UnityEngine
             foreach (var o in queued) Object.DestroyImmediate(o);
         }
 
-        /// <summary>Destroys every object but those kept by Object.DontDestroyOnLoad and resets the clock, so a new
-        /// game starts from an empty scene.</summary>
+        /// <summary>Destroys every object except those kept with Object.DontDestroyOnLoad, so a new game starts from an
+        /// empty scene. The clock keeps running, as Unity's does across scene loads.</summary>
         public static void Reset()
         {
             Kept.RemoveWhere(g => g.Destroyed);
             foreach (var g in Roots.ToList()) if (!Kept.Contains(g)) g.DestroyNow();
+            Roots.RemoveAll(g => g.Destroyed);
             DestroyQueue.Clear();
-            Coroutines.RemoveAll(c => c.Owner.Destroyed);
-            Time.time = 0;
-            Time.frameCount = 0;
+            Coroutines.RemoveAll(c => c.Owner == null);
         }
 
         internal static void AwakeTree(GameObject root)

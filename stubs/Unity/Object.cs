@@ -46,28 +46,24 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Keeps a root object (and its children) when Frame.Reset empties the scene for a new world.</summary>
+        /// <summary>Keeps the object's root alive through Frame.Reset, as Unity keeps it through a scene load.</summary>
         public static void DontDestroyOnLoad(Object target)
         {
-            var go = target is Component c ? c.gameObject : target as GameObject;
+            var go = target as GameObject ?? (target as Component)?.gameObject;
             if (go != null) Frame.Kept.Add(go.transform.root.gameObject);
         }
 
         public static T Instantiate<T>(T original) where T : Object => (T)Copy(original, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Copy(original, parent);
 
+        // The copy stands at the given place before it wakes up, as in Unity.
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-        {
-            var copy = (T)Copy(original, null);
-            var t = copy is GameObject g ? g.transform : (copy as Component)?.transform;
-            if (t != null) t.SetPositionAndRotation(position, rotation);
-            return copy;
-        }
+            => (T)Copy(original, null, (position, rotation));
 
-        private static Object Copy(Object original, Transform parent)
+        private static Object Copy(Object original, Transform parent, (Vector3, Quaternion)? place = null)
         {
-            if (original is GameObject go) return go.Clone(parent);
-            if (original is Component c) { var g = c.gameObject.Clone(parent); return g.GetComponent(c.GetType()); }
+            if (original is GameObject go) return go.Clone(parent, place);
+            if (original is Component c) { var g = c.gameObject.Clone(parent, place); return g.GetComponent(c.GetType()); }
             var o = (Object)original.MemberwiseCloneObject();
             return o;
         }
@@ -176,7 +172,7 @@ namespace UnityEngine
             Frame.Roots.Remove(this);
         }
 
-        internal GameObject Clone(Transform parent)
+        internal GameObject Clone(Transform parent, (Vector3 pos, Quaternion rot)? place = null)
         {
             var copy = new GameObject(name, transform is RectTransform ? new[] { typeof(RectTransform) } : Type.EmptyTypes);
             copy._active = false;
@@ -187,6 +183,7 @@ namespace UnityEngine
             foreach (var g in copy.Tree(true))
                 foreach (var c in g._components) c.Remap(map);
             copy.transform.SetParent(parent, false);
+            if (place.HasValue) copy.transform.SetPositionAndRotation(place.Value.pos, place.Value.rot);
             copy.SetActive(_active);
             return copy;
         }

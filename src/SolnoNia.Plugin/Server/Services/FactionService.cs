@@ -16,8 +16,10 @@ internal static class FactionService
         foreach (var peer in ZNet.instance.GetPeers())
         {
             var key = peer.m_socket?.GetHostName();
-            if (key != null && peer.m_playerID != 0 && ServerHost.Store.Data.Players.TryGetValue(key, out var data) && data.Factions.Count > 0)
-                m.Members[peer.m_playerID] = data.Factions.ToList();
+            // A peer's player id is on their character's ZDO.
+            long playerId = ZDOMan.instance?.GetZDO(peer.m_characterID)?.GetLong("playerID") ?? 0L;
+            if (key != null && playerId != 0 && ServerHost.Store.Data.Players.TryGetValue(key, out var data) && data.Factions.Count > 0)
+                m.Members[playerId] = data.Factions.ToList();
         }
         // The listen host is not a network peer, so it is looked up by its own key.
         if (!ZNet.instance.IsDedicated())

@@ -14,7 +14,10 @@ namespace SolnoNia.Tests
         public void PluginStartsTheServerAndTheClientReceivesConfigAndNpcs()
         {
             Assert.True(ServerHost.Running);
-            Assert.Equal(20, ServerHost.Config.Current.Profiles.Count);
+            var pack = ServerHost.Config.Current;
+            Assert.Equal((20, 8), (pack.Profiles.Count, pack.Quests.Count));
+            Assert.True(pack.Buffs.Count > 0 && pack.Factions.Count > 0 && pack.Territories.Count > 0 && pack.InfoPages.Count > 0);
+            Assert.Empty(ServerHost.Config.Errors);
             Assert.True(File.Exists(Path.Combine(Config, "SolnoNia", "settings.yml")));
             Assert.NotNull(ZNetScene.instance.GetPrefab("TSN_NPC"));
             Assert.NotNull(ObjectDB.instance.GetItemPrefab("TSN_NpcHammer"));

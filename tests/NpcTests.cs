@@ -165,13 +165,16 @@ namespace SolnoNia.Tests
             Assert.Contains("50x Stone — 99 coins", shop);
             Assert.Contains("5x Flint — 12 coins", shop);
 
+            File.Move(NpcFile("ferryman"), NpcFile("ulfar"));   // saved back to the file it came from
+            Run("tsn reload");
             Run("tsn place ferryman");
             Run("look ferryman");
             Run("tsn config");
             Run("click Add");
             Assert.True(Screen.Type("New destination", "Bay | 10 | 30 | 100 | 7 | | no | 0"));
             Run("click Save");
-            Assert.Contains("- name: Bay", File.ReadAllText(NpcFile("ferryman")));
+            Assert.Contains("- name: Bay", File.ReadAllText(NpcFile("ulfar")));
+            Assert.False(File.Exists(NpcFile("ferryman")));
             Assert.Contains(ServerHost.Config.Current.GetProfile("ferryman").Destinations, d => d.Name == "Bay" && d.Cost == 7);
         }
     }

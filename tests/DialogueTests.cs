@@ -26,6 +26,15 @@ dialogue:
         - text: Odd line
           requires: { wearsHat: yes }
         - text: Plain line
+        - text: Gift line
+          actions:
+            - giveItem: { item: Honey, amount: 2 }
+            - takeItem: { item: Wood, amount: 5 }
+            - heal: 20
+            - buff: swift_feet
+            - setKey: sage_blessed
+            - leaveFaction: wardens
+            - teleport: { x: 50, y: 30, z: 50 }
 ";
 
         [Fact]
@@ -92,6 +101,20 @@ dialogue:
             Assert.Contains("[Key line]", shown);
             Assert.Contains("[Wood line]", shown);
             Assert.DoesNotContain("Odd line", shown);
+
+            Run("tsn faction Astrid join wardens");
+            var hit = new HitData();
+            hit.m_damage.m_slash = 10f;
+            GameWorld.Player.Damage(hit);
+            Assert.True(GameWorld.Player.GetHealth() < GameWorld.Player.GetMaxHealth());
+            Run("click Gift line");
+            var me = GameWorld.Player;
+            Assert.Equal((2, 0), (me.GetInventory().CountItems("$item_honey"), me.GetInventory().CountItems("$item_wood")));
+            Assert.Equal(me.GetMaxHealth(), me.GetHealth());
+            Assert.Contains("Swift Feet", GameWorld.Inventory());
+            Assert.True(ZoneSystem.instance.GetGlobalKey("sage_blessed"));
+            Assert.Empty(QuestClient.State.Factions);
+            Assert.Equal((50f, 50f), (me.transform.position.x, me.transform.position.z));
         }
     }
 }

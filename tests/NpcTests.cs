@@ -48,18 +48,33 @@ namespace SolnoNia.Tests
             GameWorld.Frames(2);
             Assert.NotNull(ZNetScene.instance.FindInstance(zdo));
 
-            var pkg = new ZPackage();
-            pkg.Write(JsonConvert.SerializeObject(Envelope.Request("admin.register",
-                new AdminRegisterRequest { ZdoUser = zdo.m_uid.UserID, ZdoId = zdo.m_uid.ID, ProfileId = "elder" })));
-            peer.SendToServer("TSN_Channel", pkg);
-            GameWorld.Frames(2);
-
-            var resp = LastFrom(peer, "resp").Data.ToObject<Response>();
+            var resp = Send(peer, "admin.register", new AdminRegisterRequest { ZdoUser = zdo.m_uid.UserID, ZdoId = zdo.m_uid.ID, ProfileId = "elder" });
             Assert.False(resp.Ok);
             Assert.Equal("Only admins can place NPCs.", resp.Message);
             Assert.Null(ZDOMan.instance.GetZDO(zdo.m_uid));
             Assert.Null(GameWorld.FindNpc("elder"));
             Assert.Contains("admin.register refused", File.ReadAllText(Path.Combine(Config, "SolnoNia", "data", "TestWorld.audit.log")));
+
+            Run("tsn place elder");
+            var elder = Npc("elder").Zdo.m_uid;
+            var target = new { ZdoUser = elder.UserID, ZdoId = elder.ID, PresetId = "x", ProfileId = "elder" };
+            foreach (var op in new[] { "admin.place", "admin.edit", "admin.remove", "admin.savePreset", "admin.saveProfile", "admin.reload", "admin.list", "admin.hammer" })
+                Assert.Equal("Admins only.", Send(peer, op, target).Message);
+            Assert.NotNull(ZDOMan.instance.GetZDO(elder));
+
+            ZNet.instance.m_adminList.Add("steam_trusted");
+            var trusted = ZNet.instance.AddPeer(43, "Trusted", "steam_trusted", 4343);
+            Assert.True(Send(trusted, "admin.remove", target).Ok);
+            Assert.Null(ZDOMan.instance.GetZDO(elder));
+        }
+
+        private static Response Send(ZNetPeer peer, string op, object data)
+        {
+            var pkg = new ZPackage();
+            pkg.Write(JsonConvert.SerializeObject(Envelope.Request(op, data)));
+            peer.SendToServer("TSN_Channel", pkg);
+            GameWorld.Frames(1);
+            return LastFrom(peer, "resp").Data.ToObject<Response>();
         }
 
         [Fact]

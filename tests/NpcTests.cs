@@ -98,6 +98,11 @@ namespace SolnoNia.Tests
             Assert.True(Vector3.Distance(start, guard.transform.position) > 1f);
             Assert.True(animator.GetFloat("forward_speed") > 0f);
 
+            var smith = Npc("blacksmith").GetComponentInChildren<Animator>(true);
+            Assert.Equal(2, smith.GetInteger("crafting"));
+            Run("use Brokk");
+            Assert.True(smith.GetBool("emote_thumbsup"));
+
             Assert.Contains("Gate Guard Sigrid says: Keep to the path.", Run("move 300 300"));
             string hover = Run("look Brokk");
             Assert.Contains("Brokk the Smith\n[<color=yellow><b>E</b></color>] Trade", hover);

@@ -135,6 +135,9 @@ namespace SolnoNia.Tests
             Assert.Empty(r.Give);
             r = Ask(bjarne, "market.collect", null);
             Assert.Equal(5, Given(r, "Resin"));
+            r = Send("market.cancel", new MarketIdRequest { ListingId = mine.Id });
+            Assert.Equal((true, 5), (r.Ok, Given(r, "Wood")));
+            Assert.Empty(ServerHost.Store.Data.Listings);
         }
 
         [Fact]

@@ -21,14 +21,14 @@ namespace SolnoNia.Tests
             GameWorld.Frames(2);
         }
 
-        /// <summary>Walks up to the NPC, uses it, and answers its dialogue with the choice that opens its window.</summary>
+        // use the NPC and pick the dialogue choice that opens its window
         internal static void Open(string npc, string choice)
         {
             Run("use " + npc);
             Click(choice);
         }
 
-        /// <summary>A request from the local player the way the client sends it; the reply as the client gets it.</summary>
+        // a request sent the way the client sends it, and the reply it got
         internal static Response Send(string op, object data)
         {
             Response got = null;
@@ -39,7 +39,7 @@ namespace SolnoNia.Tests
 
         internal static ZNetPeer Peer(string name, long uid = 5001) => ZNet.instance.AddPeer(uid, name, "steam_" + name);
 
-        /// <summary>A request from a remote peer over the channel; the reply it was sent.</summary>
+        // the same from a remote peer over the channel
         internal static Response Ask(ZNetPeer peer, string op, object data)
         {
             int before = peer.Received.Count;
@@ -203,14 +203,14 @@ namespace SolnoNia.Tests
             Click("Sell", "Wood");
             Assert.Equal((105, 20), (Has("Coins"), Has("Wood")));
 
-            TradeSellRequest Sell(string prefab, int n) => new TradeSellRequest { ProfileId = "blacksmith", Entry = 0, Given = ItemRecord.Plain(prefab, n) };
+            TradeSellRequest Sell(string prefab, int n, int entry = 0) => new TradeSellRequest { ProfileId = "blacksmith", Entry = entry, Given = ItemRecord.Plain(prefab, n) };
             var r = Send("trade.sell", Sell("Wood", 70));
             Assert.Equal((10, 20), (Given(r, "Coins"), Given(r, "Wood")));
             r = Send("trade.sell", Sell("Wood", 49));
             Assert.Equal((false, 49), (r.Ok, Given(r, "Wood")));
             r = Send("trade.sell", Sell("Stone", 50));
             Assert.Equal((false, 50), (r.Ok, Given(r, "Stone")));
-            r = Send("trade.sell", new TradeSellRequest { ProfileId = "blacksmith", Entry = 2, Given = ItemRecord.Plain("Resin", 20) });
+            r = Send("trade.sell", Sell("Resin", 20, 2));
             Assert.Equal((false, 20), (r.Ok, Given(r, "Resin")));
         }
 

@@ -81,7 +81,7 @@ namespace SolnoNia.Client
             switch (env.Op)
             {
                 case "config":
-                    Config = ((JToken)env.Data).ToObject<ConfigBundle>();
+                    Config = ((JToken)env.Data).ToObject<ConfigBundle>(Newtonsoft.Json.JsonSerializer.Create(new Newtonsoft.Json.JsonSerializerSettings { ObjectCreationHandling = Newtonsoft.Json.ObjectCreationHandling.Replace }));
                     foreach (var p in Config.Profiles) p.FillDefaults();
                     ConfigVersion++;
                     Log.Info($"Received config: {Config.Profiles.Count} NPC profiles");

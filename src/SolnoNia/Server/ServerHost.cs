@@ -244,7 +244,7 @@ namespace SolnoNia.Server
         public static Ctx ContextFor(string playerId, PlayerData data)
         {
             var ctx = new Ctx { PlayerId = playerId, Name = data.Name, Data = data };
-            if (!ZNet.instance.IsDedicated() && playerId.StartsWith("host_")) { ctx.Peer = ZNet.GetUID(); ctx.Admin = true; return ctx; }
+            if (!ZNet.instance.IsDedicated() && playerId == "host_" + (Game.instance?.GetPlayerProfile()?.GetPlayerID().ToString() ?? "local")) { ctx.Peer = ZNet.GetUID(); ctx.Admin = true; return ctx; }
             foreach (var p in ZNet.instance.GetPeers())
                 if (p.m_socket?.GetHostName() == playerId) { ctx.Peer = p.m_uid; ctx.Admin = ZNet.instance.IsAdmin(playerId); break; }
             return ctx;

@@ -57,6 +57,12 @@ namespace SolnoNia.Tests
             GameWorld.Frames(2);
             Assert.Equal(80, Coins());
             Assert.DoesNotContain(Player.m_localPlayer.GetSEMan().GetStatusEffects(), s => s.name == "TSN_warden_blade");
+
+            // An edited buffs.yml replaces the registered effect on reload.
+            string buffs = Path.Combine(Config, "SolnoNia", "buffs.yml");
+            File.WriteAllText(buffs, File.ReadAllText(buffs).Replace("speed: 0.1", "speed: 0.3"));
+            Run("tsn reload");
+            Assert.Equal(0.3f, ObjectDB.instance.m_StatusEffects.OfType<SE_Stats>().Single(s => s.name == "TSN_swift_feet").m_speedModifier, 3);
         }
 
         [Fact]

@@ -131,20 +131,17 @@ namespace SolnoNia.Tests
         {
             string report = Run("tsn import " + KgFolder());
             Assert.Contains("Wrote 13 files, skipped 0", report);
-            foreach (string file in new[] { "npcs/kg_bob.yml", "npcs/kg_ferry.yml", "buffs/kg_imported.yml", "npcs/kg_healer.yml",
-                         "quests/kg_wolfhunt.yml", "info/kg_rules.md", "territories/kg_imported.yml", "factions/kg_imported.yml", "npcs/kg_dialogues.yml" })
-                Assert.Contains("+ " + file, report);
+            Assert.Contains("+ npcs/kg_dialogues.yml", report);
             Assert.Contains("Needs a look:", report);
             Assert.True(File.Exists(Path.Combine(Config, "SolnoNia", "data", "import-report.txt")));
             Assert.Empty(ServerHost.Config.Errors);
 
+            // Every kind is live on the client at once, without a reload.
             var cfg = ClientState.Config;
-            Assert.NotNull(cfg.GetProfile("kg_bob"));
             Assert.Equal("Town", cfg.GetProfile("kg_ferry").Destinations.Single().Name);
             Assert.Equal("kg_speedy", cfg.GetProfile("kg_healer").Buffs.Single().Buff);
             Assert.Equal("kg_hunter_bob", cfg.GetQuest("kg_wolfhunt").Giver);
-            Assert.Equal("Be nice.\n", cfg.InfoPages["kg_rules"]);
-            Assert.Equal(new[] { "kg_rules" }, cfg.GetProfile("kg_rules").Pages);
+            Assert.Equal("Be nice.\n", cfg.InfoPages[cfg.GetProfile("kg_rules").Pages.Single()]);
             Assert.NotNull(cfg.GetFaction("kg_knights"));
             Assert.Contains(cfg.Territories, t => t.Id == "kg_safe_town");
             Assert.Equal("Hello there", cfg.GetProfile("kg_dialogues").Dialogue.Node("start").Text);

@@ -240,5 +240,22 @@ namespace SolnoNia.Tests
             Run("tsn reload");
             Assert.Contains("npcs/broken.yml: role 'wizard' must be one of", Run("tsn profiles"));
         }
+
+        [Fact]
+        public void ANonAdminPeerIsRefusedTheAdminCommandsOfTheseJobs()
+        {
+            var peer = ZNet.instance.AddPeer(88, "Dagny", "steam_88");
+            PeerWire.Send(peer, "admin.faction", new AdminFactionRequest { PlayerName = "Dagny", Action = "join", FactionId = "wardens" });
+            PeerWire.Send(peer, "admin.zone", new AdminZoneRequest { Id = "mine", X = 900, Z = 0, Radius = 30 });
+            PeerWire.Send(peer, "admin.import", new AdminImportRequest { Path = KgFolder() });
+            PeerWire.Send(peer, "admin.examples", null);
+            PeerWire.Send(peer, "admin.writ", new AdminWritRequest { PlayerName = "Dagny", Key = "defeated_eikthyr" });
+            var said = PeerWire.Responses(peer);
+            Assert.Equal(5, said.Count(r => !r.Ok && r.Message == "Admins only."));
+            Assert.Empty(ServerHost.Store.Data.Players["steam_88"].Factions);
+            Assert.DoesNotContain("mine", File.ReadAllText(Path.Combine(Config, "SolnoNia", "territories.yml")));
+            Assert.False(Directory.Exists(Path.Combine(Config, "SolnoNia", "buffs")));
+            Assert.Empty(ServerHost.Store.Data.PendingWrits);
+        }
     }
 }

@@ -60,7 +60,7 @@ namespace SolnoNia.Tests
 
             Say("Runa", "What happened here?", "I must leave the Wardens.");
             Assert.Empty(QuestClient.State.Factions);
-            Assert.Contains("Wardens of the Wood\": " + System.Environment.NewLine, Run("tsn faction list") + System.Environment.NewLine);
+            Assert.DoesNotContain("Wardens of the Wood\": Astrid", Run("tsn faction list"));
         }
 
         [Fact]

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using GameHost;
-using Newtonsoft.Json;
 using SolnoNia.Client;
 using SolnoNia.Server;
 using SolnoNia.Shared;
@@ -40,8 +39,8 @@ namespace SolnoNia.Tests
             }
             GameWorld.Wait(1f);
             Assert.Contains("Runa Greyhair", Run("look elder"));
-            string sent = new ZPackage(peer.Received.Last(p => new ZPackage(p.GetArray()).ReadString().Contains("\"config\"")).GetArray()).ReadString();
-            Assert.Equal("Runa Greyhair", JsonConvert.DeserializeObject<Envelope>(sent).Data.ToObject<ConfigBundle>().GetProfile("elder").Name);
+            var sent = Received(peer).Last(e => e.Op == "config");
+            Assert.Equal("Runa Greyhair", sent.Data.ToObject<ConfigBundle>().GetProfile("elder").Name);
         }
 
         [Fact]

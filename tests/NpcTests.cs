@@ -1,7 +1,6 @@
 using System.IO;
 using System.Linq;
 using GameHost;
-using Newtonsoft.Json;
 using SolnoNia.Client;
 using SolnoNia.Npc;
 using SolnoNia.Server;
@@ -16,10 +15,6 @@ namespace SolnoNia.Tests
     {
         private static NpcComponent Npc(string text) => GameWorld.FindNpc(text)?.GetComponent<NpcComponent>();
         private string NpcFile(string id) => Path.Combine(Config, "SolnoNia", "npcs", id + ".yml");
-
-        private static Envelope LastFrom(ZNetPeer peer, string op) => peer.Received
-            .Select(p => JsonConvert.DeserializeObject<Envelope>(new ZPackage(p.GetArray()).ReadString()))
-            .LastOrDefault(e => e.Op == op);
 
         [Fact]
         public void PlaceByCommandAndByHammerThenEditorOpens()
@@ -48,7 +43,7 @@ namespace SolnoNia.Tests
             GameWorld.Frames(2);
             Assert.NotNull(ZNetScene.instance.FindInstance(zdo));
 
-            var resp = Send(peer, "admin.register", new AdminRegisterRequest { ZdoUser = zdo.m_uid.UserID, ZdoId = zdo.m_uid.ID, ProfileId = "elder" });
+            var resp = Ask(peer, "admin.register", new AdminRegisterRequest { ZdoUser = zdo.m_uid.UserID, ZdoId = zdo.m_uid.ID, ProfileId = "elder" });
             Assert.False(resp.Ok);
             Assert.Equal("Only admins can place NPCs.", resp.Message);
             Assert.Null(ZDOMan.instance.GetZDO(zdo.m_uid));
@@ -58,23 +53,15 @@ namespace SolnoNia.Tests
             Run("tsn place elder");
             var elder = Npc("elder").Zdo.m_uid;
             var target = new { ZdoUser = elder.UserID, ZdoId = elder.ID, PresetId = "x", ProfileId = "elder" };
-            foreach (var op in new[] { "admin.place", "admin.edit", "admin.remove", "admin.savePreset", "admin.saveProfile", "admin.reload", "admin.list", "admin.hammer" })
-                Assert.Equal("Admins only.", Send(peer, op, target).Message);
+            foreach (var op in new[] { "admin.place", "admin.edit", "admin.remove", "admin.savePreset", "admin.saveProfile", "admin.reload", "admin.list", "admin.hammer",
+                         "admin.faction", "admin.zone", "admin.import", "admin.examples", "admin.writ" })
+                Assert.Equal("Admins only.", Ask(peer, op, target).Message);
             Assert.NotNull(ZDOMan.instance.GetZDO(elder));
 
             ZNet.instance.m_adminList.Add("steam_trusted");
             var trusted = ZNet.instance.AddPeer(43, "Trusted", "steam_trusted", 4343);
-            Assert.True(Send(trusted, "admin.remove", target).Ok);
+            Assert.True(Ask(trusted, "admin.remove", target).Ok);
             Assert.Null(ZDOMan.instance.GetZDO(elder));
-        }
-
-        private static Response Send(ZNetPeer peer, string op, object data)
-        {
-            var pkg = new ZPackage();
-            pkg.Write(JsonConvert.SerializeObject(Envelope.Request(op, data)));
-            peer.SendToServer("TSN_Channel", pkg);
-            GameWorld.Frames(1);
-            return LastFrom(peer, "resp").Data.ToObject<Response>();
         }
 
         [Fact]

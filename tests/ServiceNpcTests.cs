@@ -138,7 +138,7 @@ namespace SolnoNia.Tests
 
             // A second player with one kill, then a week passes.
             var peer = ZNet.instance.AddPeer(77, "Bjarki", "steam_77");
-            PeerWire.Send(peer, "quest.event", new QuestEventRequest { Kind = "kill", Target = "Boar" });
+            Ask(peer, "quest.event", new QuestEventRequest { Kind = "kill", Target = "Boar" });
             SetSetting("weeklyReset: false", "weeklyReset: true");
             var data = ServerHost.Store.Data;
             data.LastWeeklyResetUtc = DateTime.UtcNow.AddDays(-8);
@@ -194,21 +194,5 @@ namespace SolnoNia.Tests
             Assert.Equal(50, Coins());
             Assert.Null(TransmogClient.LookOf(Player.m_localPlayer.m_chestItem));
         }
-    }
-
-    /// <summary>A remote player's client on the wire: sends requests as its client does and reads what came back.</summary>
-    internal static class PeerWire
-    {
-        public static void Send(ZNetPeer peer, string op, object data)
-        {
-            var pkg = new ZPackage();
-            pkg.Write(Newtonsoft.Json.JsonConvert.SerializeObject(Envelope.Request(op, data)));
-            peer.SendToServer("TSN_Channel", pkg);
-            GameWorld.Frames(1);
-        }
-
-        public static System.Collections.Generic.List<Response> Responses(ZNetPeer peer) => peer.Received
-            .Select(p => Newtonsoft.Json.JsonConvert.DeserializeObject<Envelope>(new ZPackage(p.GetArray()).ReadString()))
-            .Where(e => e.Op == "resp").Select(e => e.Data.ToObject<Response>()).ToList();
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using GameHost;
-using Newtonsoft.Json;
 using SolnoNia.Client;
 using SolnoNia.Server;
 using SolnoNia.Shared;
@@ -38,17 +37,6 @@ namespace SolnoNia.Tests
         }
 
         internal static ZNetPeer Peer(string name, long uid = 5001) => ZNet.instance.AddPeer(uid, name, "steam_" + name);
-
-        // the same from a remote peer over the channel
-        internal static Response Ask(ZNetPeer peer, string op, object data)
-        {
-            int before = peer.Received.Count;
-            var pkg = new ZPackage();
-            pkg.Write(JsonConvert.SerializeObject(Envelope.Request(op, data)));
-            peer.SendToServer("TSN_Channel", pkg);
-            return peer.Received.Skip(before).Select(p => JsonConvert.DeserializeObject<Envelope>(p.ReadString()))
-                .Last(e => e.Op == "resp").Data.ToObject<Response>();
-        }
 
         internal static PlayerData Me => ServerHost.Store.Data.Players.First(p => p.Key.StartsWith("host_")).Value;
         internal static int Has(string prefab) => InventoryHelper.Count(prefab);

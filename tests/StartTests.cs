@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using Newtonsoft.Json;
 using SolnoNia.Shared;
 using SolnoNia.Client;
 using SolnoNia.Server;
@@ -33,24 +32,17 @@ namespace SolnoNia.Tests
         {
             Run("tsn place elder");
             var peer = ZNet.instance.AddPeer(7, "Bjarki", "steam_bjarki", 777);
-            Hello(peer);
+            Ask(peer, "hello");
             Run("tsn faction Bjarki join wardens");
             peer.Received.Clear();
-            Hello(peer);
+            Ask(peer, "hello");
 
-            var got = peer.Received.Select(p => JsonConvert.DeserializeObject<Envelope>(new ZPackage(p.GetArray()).ReadString())).ToList();
+            var got = Received(peer);
             Assert.Equal(new[] { "config", "npcs", "state", "factions" }, got.Select(e => e.Op));
             Assert.Equal(20, got[0].Data.ToObject<ConfigBundle>().Profiles.Count);
             Assert.Contains(got[1].Data.ToObject<NpcListMessage>().Npcs, n => n.ProfileId == "elder");
             Assert.Contains("wardens", got[2].Data.ToObject<PlayerStateView>().Factions);
             Assert.Equal(new[] { "wardens" }, got[3].Data.ToObject<FactionMembersMessage>().Members[777]);
-        }
-
-        private static void Hello(ZNetPeer peer)
-        {
-            var pkg = new ZPackage();
-            pkg.Write(JsonConvert.SerializeObject(Envelope.Request("hello")));
-            peer.SendToServer("TSN_Channel", pkg);
         }
     }
 }

@@ -1,6 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using GameHost;
+using Newtonsoft.Json;
+using SolnoNia.Shared;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -41,6 +45,25 @@ namespace SolnoNia.Tests
             }
             finally { System.Console.SetOut(was); }
             return output.ToString();
+        }
+
+        /// <summary>What a remote player's client was sent, in order.</summary>
+        protected static List<Envelope> Received(ZNetPeer peer) => peer.Received
+            .Select(p => JsonConvert.DeserializeObject<Envelope>(new ZPackage(p.GetArray()).ReadString())).ToList();
+
+        /// <summary>The replies a remote player's client was sent, in order.</summary>
+        protected static List<Response> Replies(ZNetPeer peer) =>
+            Received(peer).Where(e => e.Op == "resp").Select(e => e.Data.ToObject<Response>()).ToList();
+
+        /// <summary>A request sent as a remote player's client sends it; the server's reply to it, or null.</summary>
+        protected static Response Ask(ZNetPeer peer, string op, object data = null)
+        {
+            int before = peer.Received.Count;
+            var pkg = new ZPackage();
+            pkg.Write(JsonConvert.SerializeObject(Envelope.Request(op, data)));
+            peer.SendToServer("TSN_Channel", pkg);
+            GameWorld.Frames(1);
+            return Received(peer).Skip(before).LastOrDefault(e => e.Op == "resp")?.Data.ToObject<Response>();
         }
     }
 }

@@ -102,7 +102,7 @@ namespace SolnoNia.Tests
 
             // A fellow Warden (no friendly fire) can't be hurt, even with PvP on; once they leave, they can.
             var peer = ZNet.instance.AddPeer(55, "Bjarki", "steam_55", 555, new Vector3(900f, 30f, 2f));
-            PeerWire.Send(peer, "hello", null);
+            Ask(peer, "hello");
             Run("tsn faction Bjarki join wardens");
             Me.SetPVP(true);
             var other = Frame.RootObjects.Select(g => g.GetComponent<Player>()).Single(p => p != null && p.GetPlayerID() == 555);

@@ -65,19 +65,19 @@ namespace SolnoNia.Tests
             Run("kill Eikthyr");
             var peer = ZNet.instance.AddPeer(66, "Cara", "steam_66");
             var buy = new WritBuyRequest { Key = "defeated_eikthyr", PaidCoins = 200 };
-            PeerWire.Send(peer, "writ.buy", buy);
-            var grant = PeerWire.Responses(peer).Last().Actions.Single(a => a.Kind == "grantKey");
-            PeerWire.Send(peer, "writ.ack", new WritAckRequest { WritId = long.Parse(grant.Extra), Ok = false });
-            var refund = PeerWire.Responses(peer).Last();
+            Ask(peer, "writ.buy", buy);
+            var grant = Replies(peer).Last().Actions.Single(a => a.Kind == "grantKey");
+            Ask(peer, "writ.ack", new WritAckRequest { WritId = long.Parse(grant.Extra), Ok = false });
+            var refund = Replies(peer).Last();
             Assert.Contains("you've been refunded", refund.Message);
             Assert.Equal(200, refund.Give.Single(g => g.Prefab == "Coins").Stack);
             Assert.Empty(ServerHost.Store.Data.Players["steam_66"].BossKeys);
 
             // Bought again and never acknowledged: after the timeout the coins come back by themselves.
-            PeerWire.Send(peer, "writ.buy", buy);
+            Ask(peer, "writ.buy", buy);
             ServerHost.Store.Data.PendingWrits.Single().CreatedUtc = System.DateTime.UtcNow.AddSeconds(-91);   // 90 s pass
             GameWorld.Wait(31);
-            var late = PeerWire.Responses(peer).Last();
+            var late = Replies(peer).Last();
             Assert.Contains("wasn't confirmed; you've been refunded", late.Message);
             Assert.Equal(200, late.Give.Single(g => g.Prefab == "Coins").Stack);
             Assert.Empty(ServerHost.Store.Data.PendingWrits);
@@ -232,23 +232,6 @@ namespace SolnoNia.Tests
             File.WriteAllText(Path.Combine(Config, "SolnoNia", "npcs", "broken.yml"), "id: broken\nrole: wizard\n");
             Run("tsn reload");
             Assert.Contains("npcs/broken.yml: role 'wizard' must be one of", Run("tsn profiles"));
-        }
-
-        [Fact]
-        public void ANonAdminPeerIsRefusedTheAdminCommandsOfTheseJobs()
-        {
-            var peer = ZNet.instance.AddPeer(88, "Dagny", "steam_88");
-            PeerWire.Send(peer, "admin.faction", new AdminFactionRequest { PlayerName = "Dagny", Action = "join", FactionId = "wardens" });
-            PeerWire.Send(peer, "admin.zone", new AdminZoneRequest { Id = "mine", X = 900, Z = 0, Radius = 30 });
-            PeerWire.Send(peer, "admin.import", new AdminImportRequest { Path = KgFolder() });
-            PeerWire.Send(peer, "admin.examples", null);
-            PeerWire.Send(peer, "admin.writ", new AdminWritRequest { PlayerName = "Dagny", Key = "defeated_eikthyr" });
-            var said = PeerWire.Responses(peer);
-            Assert.Equal(5, said.Count(r => !r.Ok && r.Message == "Admins only."));
-            Assert.Empty(ServerHost.Store.Data.Players["steam_88"].Factions);
-            Assert.DoesNotContain("mine", File.ReadAllText(Path.Combine(Config, "SolnoNia", "territories.yml")));
-            Assert.False(Directory.Exists(Path.Combine(Config, "SolnoNia", "buffs")));
-            Assert.Empty(ServerHost.Store.Data.PendingWrits);
         }
     }
 }

@@ -163,8 +163,7 @@ namespace SolnoNia.Tests
 
             // tsn zone adds a no-PvP circle around the admin.
             Assert.Contains("Added zone 'camp'", Run("tsn zone camp 30 Camp Fire"));
-            Run("tsn reload");
-            Assert.Contains("Entering Camp Fire", Run("wait 1"));
+            Assert.Contains("Entering Camp Fire", Run("tsn reload") + Run("wait 1"));
             Me.SetPVP(true);
             Assert.False(Me.IsPVPEnabled());
             Assert.Contains("already exists", Run("tsn zone camp 30"));

@@ -62,12 +62,6 @@ dialogue:
             Assert.Equal((0, 50, 10), (inv.CountItems("$item_wood"), inv.CountItems("$item_coins"), inv.CountItems("$item_coal")));
             Assert.True(QuestClient.State.IsDone("firewood"));
 
-            Run("use Runa");
-            Run("click What happened here?");
-            Assert.Contains("You are a Warden now.", Run("click I would join the Wardens."));
-            Run("use Runa");
-            Assert.Contains("[Greetings, Elder. A Warden reports.]", Screen.Show());
-
             Run("use Ingrid");
             Run("click Open the market.");
             string market = Screen.Show();

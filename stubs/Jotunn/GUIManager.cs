@@ -18,7 +18,6 @@ namespace Jotunn.Managers
 
         public Color ValheimOrange = new Color(1f, 0.631f, 0.235f, 1f);
         public Color ValheimBeige = new Color(1f, 0.889f, 0.7f, 1f);
-        public Font AveriaSerif = new Font { name = "AveriaSerifLibre-Regular" };
         public Font AveriaSerifBold = new Font { name = "AveriaSerifLibre-Bold" };
 
         /// <summary>Stand-in only: makes fresh GUI roots for a new world (the host calls it after Frame.Reset).</summary>

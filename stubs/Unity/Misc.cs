@@ -30,7 +30,6 @@ namespace UnityEngine
         public void SetBool(string n, bool v) => _values[n] = v;
         public void SetInteger(string n, int v) => _values[n] = v;
         public void SetTrigger(string n) => _values[n] = true;
-        public void ResetTrigger(string n) => _values.Remove(n);
         public float GetFloat(string n) => _values.TryGetValue(n, out var v) && v is float f ? f : 0f;
         public bool GetBool(string n) => _values.TryGetValue(n, out var v) && v is bool b && b;
         public int GetInteger(string n) => _values.TryGetValue(n, out var v) && v is int i ? i : 0;

@@ -277,7 +277,6 @@ namespace UnityEngine
             return co;
         }
 
-        public void StopAllCoroutines() => Frame.Coroutines.RemoveAll(c => c.Owner == this);
 
         internal override void ResetCopy()
         {

@@ -15,8 +15,6 @@ namespace UnityEngine
         public Vector3 localScale = Vector3.one;
 
         public Transform parent { get => _parent; set => SetParent(value); }
-        public int childCount => Children.Count;
-        public Transform GetChild(int index) => Children[index];
         public IEnumerator GetEnumerator() => new List<Transform>(Children).GetEnumerator();
         public Transform root => _parent == null ? this : _parent.root;
 
@@ -55,7 +53,6 @@ namespace UnityEngine
 
         public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
@@ -89,13 +86,6 @@ namespace UnityEngine
         public Vector2 sizeDelta;
         public Vector2 offsetMin;
         public Vector2 offsetMax;
-
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            if (axis == Axis.Horizontal) sizeDelta.x = size; else sizeDelta.y = size;
-        }
-
-        public enum Axis { Horizontal, Vertical }
 
         internal override void CopyFrom(Transform other)
         {

@@ -362,7 +362,6 @@ public class Player : Humanoid
 
     public void AddUniqueKey(string name) => m_uniques.Add(name);
     public bool HaveUniqueKey(string name) => m_uniques.Contains(name);
-    public void RemoveUniqueKey(string name) => m_uniques.Remove(name);
     public List<string> GetUniqueKeys() => m_uniques.ToList();
 
     // ---- building and crafting ----

@@ -338,9 +338,6 @@ public class ObjectDB : MonoBehaviour
         m_items.FirstOrDefault(i => i != null && i.GetComponent<ItemDrop>()?.m_itemData.m_shared == shared);
 
     public StatusEffect GetStatusEffect(int nameHash) => m_StatusEffects.FirstOrDefault(se => se != null && se.NameHash() == nameHash);
-
-    public Recipe GetRecipe(ItemDrop.ItemData item) =>
-        m_recipes.FirstOrDefault(r => r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
 }
 
 public class StatusEffect : ScriptableObject
@@ -458,7 +455,6 @@ public class Piece : MonoBehaviour
         public ItemDrop m_resItem;
         public int m_amount = 1;
         public int m_amountPerLevel = 1;
-        public bool m_recover = true;
 
         public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
     }

@@ -200,7 +200,6 @@ public class Chat : Terminal
     public void ClearNpcText(GameObject talker) => m_npcTexts.RemoveAll(t => t.m_talker == talker);
 
     /// <summary>What the talker is saying now, or null.</summary>
-    public string GetNpcText(GameObject talker) => m_npcTexts.FirstOrDefault(t => t.m_talker == talker)?.m_text;
 
     private void Update()
     {

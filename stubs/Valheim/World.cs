@@ -532,16 +532,6 @@ public class ZNet : MonoBehaviour
         return peer;
     }
 
-    /// <summary>Stand-in: a remote player leaves; their character goes with them.</summary>
-    public void RemovePeer(ZNetPeer peer)
-    {
-        m_peers.Remove(peer);
-        var zdo = ZDOMan.instance?.GetZDO(peer.m_characterID);
-        if (zdo == null) return;
-        zdo.SetOwner(ZDOMan.GetSessionID());
-        ZDOMan.instance.DestroyZDO(zdo);
-    }
-
     /// <summary>Leaving the world: saves it and drops the connections.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Shutdown(bool save = true)

@@ -13,7 +13,6 @@ namespace UnityEngine.Events
         private readonly List<UnityAction> _listeners = new List<UnityAction>();
 
         public void AddListener(UnityAction call) => _listeners.Add(call);
-        public void RemoveAllListeners() => _listeners.Clear();
 
         public void Invoke()
         {
@@ -26,7 +25,6 @@ namespace UnityEngine.Events
         private readonly List<UnityAction<T0>> _listeners = new List<UnityAction<T0>>();
 
         public void AddListener(UnityAction<T0> call) => _listeners.Add(call);
-        public void RemoveAllListeners() => _listeners.Clear();
 
         public void Invoke(T0 arg0)
         {

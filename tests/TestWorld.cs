@@ -33,16 +33,19 @@ namespace SolnoNia.Tests
         }
 
         /// <summary>Runs one line of player input as the game host does and returns what the game printed.</summary>
-        protected static string Run(string line)
+        protected static string Run(string line) => Shown(() =>
+        {
+            Program.Run(line);
+            GameWorld.Frames(3);
+        });
+
+        /// <summary>What the game printed while the action ran.</summary>
+        protected static string Shown(Action action)
         {
             var output = new StringWriter();
             var was = System.Console.Out;
             System.Console.SetOut(output);
-            try
-            {
-                Program.Run(line);
-                GameWorld.Frames(3);
-            }
+            try { action(); }
             finally { System.Console.SetOut(was); }
             return output.ToString();
         }

@@ -169,16 +169,6 @@ namespace SolnoNia.Tests
             Assert.Contains("already exists", Run("tsn zone camp 30"));
         }
 
-        private static string Shown(System.Action action)
-        {
-            var output = new StringWriter();
-            var was = System.Console.Out;
-            System.Console.SetOut(output);
-            try { action(); }
-            finally { System.Console.SetOut(was); }
-            return output.ToString();
-        }
-
         [Fact]
         public void OverlappingZonesFollowPriorityAndNoPvpWinsWithinAZone()
         {

@@ -191,10 +191,13 @@ namespace SolnoNia.Tests
             Assert.Contains("Wolf Hunt   (wolf_hunt)   giver: Elder Runa", Screen.Show());
             Assert.Contains("Mind the fangs.", Accept("wolf_hunt", "elder").Message);
 
+            File.WriteAllText(file, File.ReadAllText(file).Replace("- message: Mind the fangs.", "- message: Mind the fangs.\n  - giveItem: { item: ArrowFlint, amount: 20 }"));
+            Run("tsn reload");
             Run("tsn quests wolf_hunt");
             Assert.True(Screen.Type("Name shown", "Wolf Hunt II"));
             Click("Save (goes live)");
             Assert.Contains("name: Wolf Hunt II", File.ReadAllText(file));
+            Assert.Contains("item: ArrowFlint\n      amount: 20", File.ReadAllText(file));
             Assert.Equal("Wolf Hunt II", ClientState.Config.GetQuest("wolf_hunt").Name);
 
             var bjarne = Peer("Bjarne");

@@ -284,6 +284,8 @@ namespace SolnoNia.Server
         public List<string> SaveQuest(QuestDef q)
         {
             q.FillDefaults();
+            // Actions from the client arrive as JSON tokens; read them back as the YAML files hold them.
+            q.Events = _yaml.Deserialize<Dictionary<string, List<Dictionary<string, object>>>>(Newtonsoft.Json.JsonConvert.SerializeObject(q.Events));
             var problems = ValidateQuest(q, Current);
             if (problems.Count > 0) return problems;
             Directory.CreateDirectory(QuestFolder);

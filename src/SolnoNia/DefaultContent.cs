@@ -938,6 +938,7 @@ dialogue:
         - text: ""Runa said you'd want to see me.""
           requires: { inFaction: wardens }
           next: warden
+          actions: [ { buff: { name: seers_sight, seconds: 600 } } ]
         - text: ""What do you see?""
           next: see
         - text: ""I'll take a blessing.""
@@ -959,7 +960,6 @@ dialogue:
           next: hello
     warden:
       text: ""Then hold still. The grove remembers its friends, and so do I. Take the Warden's Blade when you need it; it's cheaper for your kind.""
-      actions: [ { buff: { name: seers_sight, seconds: 600 } } ]
       choices:
         - text: ""I'll take a blessing.""
           action: openShop

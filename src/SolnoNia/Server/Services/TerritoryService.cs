@@ -23,7 +23,7 @@ namespace SolnoNia.Server.Services
             string path = Path.Combine(ConfigLoader.Folder, "territories.yml");
             string name = string.IsNullOrWhiteSpace(req.Name) ? id : req.Name.Trim();
             name = "'" + name.Replace('\r', ' ').Replace('\n', ' ').Replace("'", "''") + "'";
-            string entry = $@"
+            string entry = FormattableString.Invariant($@"
 - id: {id}
   name: {name}
   shape: circle
@@ -33,7 +33,7 @@ namespace SolnoNia.Server.Services
   noPvp: true
   noBuild: false
   noSpawn: false
-";
+");
             File.AppendAllText(path, entry);
             ServerHost.Store.Audit(ctx.Name, $"admin.zone {id} at {req.X:0},{req.Z:0} r{req.Radius:0}");
             return new Response

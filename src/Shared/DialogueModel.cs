@@ -96,7 +96,7 @@ namespace SolnoNia.Shared
         public static string Str(object v)
         {
             if (v == null) return "";
-            if (v is JValue jv) return jv.Value?.ToString() ?? "";
+            if (v is JValue jv) return Convert.ToString(jv.Value, CultureInfo.InvariantCulture) ?? "";
             if (v is JToken t) return t.Type != JTokenType.String ? t.ToString(Formatting.None) : t.ToString();
             return Convert.ToString(v, CultureInfo.InvariantCulture) ?? "";
         }

@@ -111,11 +111,14 @@ namespace SolnoNia.Tests
             Assert.Contains("{Elder Runa}", editor);
             Assert.Contains("{ArmorRagsChest}", editor);
 
+            float offset = Npc("elder").GetHoverOffset();
             Screen.Type("Name", "Runa the Wise");
             Screen.Type("Chest", "ArmorBronzeChest");
+            Screen.Type("Size (0.5 - 3)", "2");
             Assert.True(Screen.Click("Apply"));
             GameWorld.Frames(2);
             var npc = Npc("elder");
+            Assert.Equal(2f * (offset - 0.3f) + 0.3f, npc.GetHoverOffset(), 2);
             Assert.Contains("Runa the Wise", Run("look Runa"));
             Assert.Equal("ArmorBronzeChest", npc.GetComponentInChildren<VisEquipment>().m_chestItem);
 

@@ -77,7 +77,7 @@ namespace SolnoNia.Npc
                 if (built.Has("onGround")) built.Animator.SetBool("onGround", true);
             }
 
-            built.Height = MeasureHeight(body) * holder.transform.localScale.y;
+            built.Height = MeasureHeight(body);   // world-space bounds already hold the scale
 
             if (humanoid)
                 ApplyLook(body.GetComponentInChildren<VisEquipment>(true), profile, modelIndex, built);

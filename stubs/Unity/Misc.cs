@@ -41,7 +41,14 @@ namespace UnityEngine
     {
         public bool enabled = true;
         public Vector3 size = Vector3.one;
-        public Bounds bounds => new Bounds(transform.position + Vector3.up * (size.y * 0.5f), size);
+        public Bounds bounds => WorldBounds(transform, size);
+
+        // World space, as Unity gives them: the box grows with the scale of the object and its parents.
+        internal static Bounds WorldBounds(Transform t, Vector3 size)
+        {
+            var world = Vector3.Scale(size, t.lossyScale);
+            return new Bounds(t.position + Vector3.up * (world.y * 0.5f), world);
+        }
     }
 
     public class MeshRenderer : Renderer { }
@@ -56,7 +63,7 @@ namespace UnityEngine
     {
         public bool enabled = true;
         public Vector3 size = Vector3.one;
-        public Bounds bounds => new Bounds(transform.position + Vector3.up * (size.y * 0.5f), size);
+        public Bounds bounds => Renderer.WorldBounds(transform, size);
     }
 
     public class BoxCollider : Collider { }

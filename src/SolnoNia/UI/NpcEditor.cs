@@ -86,7 +86,7 @@ namespace SolnoNia.UI
             _window.name = "TSN_Editor";
             Transform root = _window.transform;
 
-            PanelBuilder.Label(root, "Edit NPC", 20f, 18f, Height, 40f, 28, GUIManager.Instance.ValheimOrange, TextAnchor.MiddleCenter);
+            PanelBuilder.Label(root, "Edit NPC", 20f, 18f, Width - 120f, 40f, 28, GUIManager.Instance.ValheimOrange, TextAnchor.MiddleCenter);
             PanelBuilder.Button(root, "X", Width - 70f, 18f, 46f, 38f, Close);
 
             float width;

@@ -56,6 +56,7 @@ namespace SolnoNia.Tests
             foreach (var op in new[] { "admin.place", "admin.edit", "admin.remove", "admin.savePreset", "admin.saveProfile", "admin.reload", "admin.list", "admin.hammer",
                          "admin.faction", "admin.zone", "admin.import", "admin.examples", "admin.writ" })
                 Assert.Equal("Admins only.", Ask(peer, op, target).Message);
+            Assert.Equal("Only admins can place NPCs.", Ask(peer, "admin.register", target).Message);
             Assert.NotNull(ZDOMan.instance.GetZDO(elder));
 
             ZNet.instance.m_adminList.Add("steam_trusted");

@@ -205,6 +205,14 @@ namespace SolnoNia.Tests
             Assert.Equal("Admins only.", Ask(bjarne, "admin.saveQuest", new AdminSaveQuestRequest { Quest = quest }).Message);
             Assert.Equal("Admins only.", Ask(bjarne, "admin.deleteQuest", new QuestIdRequest { QuestId = "wolf_hunt" }).Message);
 
+            // The file's id changed by hand: a save under the old id leaves that quest alone.
+            File.WriteAllText(file, File.ReadAllText(file).Replace("id: wolf_hunt", "id: wolf_trail"));
+            Run("tsn reload");
+            Assert.False(Send("admin.saveQuest", new AdminSaveQuestRequest { Quest = quest }).Ok);
+            Assert.Contains("id: wolf_trail", File.ReadAllText(file));
+            File.WriteAllText(file, File.ReadAllText(file).Replace("id: wolf_trail", "id: wolf_hunt"));
+            Run("tsn reload");
+
             Run("tsn quests wolf_hunt");
             Click("Delete quest");
             Assert.False(File.Exists(file));

@@ -105,6 +105,7 @@ namespace SolnoNia.Tests
             string body = new StreamReader(request.Request.InputStream).ReadToEnd();
             Assert.Contains("**Bug** from **Astrid**", body);
             Assert.Contains("The gate is broken", body);
+            Assert.Contains("\"allowed_mentions\":{\"parse\":[]}", body);
             request.Response.StatusCode = 204;
             request.Response.Close();
             GameWorld.Frames(3);

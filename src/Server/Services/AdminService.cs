@@ -48,11 +48,12 @@ namespace SolnoNia.Server.Services
             if (zdo == null) return ServerHost.Fail(error);
 
             // The server asks, not trusts. A spoofed message from someone without the
-            // item is downgraded back into a plain NPC.
+            // item is downgraded back into a plain NPC; one that is already placed stays.
             if (!ctx.Admin)
             {
-                Destroy(zdo);
-                ServerHost.Store.Audit(ctx.Name, "admin.register refused (not admin), NPC deleted");
+                bool fresh = zdo.GetString("tsn_profile", "") == "";
+                if (fresh) Destroy(zdo);
+                ServerHost.Store.Audit(ctx.Name, "admin.register refused (not admin)" + (fresh ? ", NPC deleted" : ""));
                 return ServerHost.Fail("Only admins can place NPCs.");
             }
 

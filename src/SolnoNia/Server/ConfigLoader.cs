@@ -70,6 +70,7 @@ namespace SolnoNia.Server
             Load();
 
             _watcher = new FileSystemWatcher(Folder, "*.yml") { IncludeSubdirectories = true };
+            _watcher.Filters.Add("*.md");   // info pages
             _watcher.Changed += OnFileEvent;
             _watcher.Created += OnFileEvent;
             _watcher.Deleted += OnFileEvent;
@@ -163,6 +164,7 @@ namespace SolnoNia.Server
             Directory.CreateDirectory(QuestFolder);
             var seenIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var files = Directory.GetFiles(QuestFolder, "*.yml").OrderBy(f => f).ToList();
+            _questFiles.Clear();
             foreach (string file in files)
             {
                 string name = Path.GetFileName(file);
@@ -290,6 +292,8 @@ namespace SolnoNia.Server
             if (problems.Count > 0) return problems;
             Directory.CreateDirectory(QuestFolder);
             string path = _questFiles.TryGetValue(q.Id, out string existing) ? existing : Path.Combine(QuestFolder, q.Id + ".yml");
+            // A file whose id was changed by hand holds another quest now: never write over it.
+            if (existing == null && _questFiles.ContainsValue(path)) { problems.Add($"quests/{Path.GetFileName(path)} holds another quest; give this one another id"); return problems; }
             File.WriteAllText(path, "# Saved from the in-game Quest Designer. Edit freely; the file reloads on save.\n" + _yamlOut.Serialize(q));
             _dirty = false;
             return problems;

@@ -90,7 +90,8 @@ namespace SolnoNia.Server.Services
 
         static System.Collections.IEnumerator PostWebhook(string url, string content)
         {
-            var body = System.Text.Encoding.UTF8.GetBytes(Newtonsoft.Json.JsonConvert.SerializeObject(new { content }));
+            // No @everyone, @here, role or user pings from what a player typed.
+            var body = System.Text.Encoding.UTF8.GetBytes(Newtonsoft.Json.JsonConvert.SerializeObject(new { content, allowed_mentions = new { parse = new string[0] } }));
             using (var www = new UnityEngine.Networking.UnityWebRequest(url, "POST"))
             {
                 www.uploadHandler = new UnityEngine.Networking.UploadHandlerRaw(body);

@@ -112,7 +112,7 @@ namespace SolnoNia.Commands
                     ClientState.Send("leaderboard.get", null, r =>
                     {
                         if (r.State == null) { Print(r.Message); return; }
-                        var board = ((Newtonsoft.Json.Linq.JToken)r.State).ToObject<LeaderboardView>();
+                        var board = r.State.ToObject<LeaderboardView>();
                         var filter = args.Length > 1 ? args[1].ToLowerInvariant() : null;
                         foreach (var cat in board.Categories.Where(c => filter == null || c.Id.StartsWith(filter)))
                             Print($"{cat.Name}: " + string.Join(", ", cat.Entries.Select((e, i) => $"{i + 1}. {e.Name} {e.Value}")));
@@ -121,10 +121,10 @@ namespace SolnoNia.Commands
 
                 case "zone":
                     if (player == null || args.Length < 2) { Print("Usage: tsn zone <id> [radius] [name]  - adds a no-PvP circle around you to territories.yml"); return; }
-                    float.TryParse(args.Length > 2 ? args[2] : "50", NumberStyles.Float, CultureInfo.InvariantCulture, out var zr);
+                    float.TryParse(args.Length > 2 ? args[2] : "50", NumberStyles.Float, CultureInfo.InvariantCulture, out var radius);
                     ClientState.Send("admin.zone", new AdminZoneRequest
                     {
-                        Id = args[1], Radius = zr <= 0 ? 50f : zr,
+                        Id = args[1], Radius = radius <= 0 ? 50f : radius,
                         Name = args.Length > 3 ? string.Join(" ", args.Skip(3)) : "",
                         X = player.transform.position.x, Z = player.transform.position.z
                     }, PrintResponse);

@@ -8,7 +8,6 @@ using System.Text.RegularExpressions;
 using SolnoNia.Shared;
 using YamlDotNet.Serialization;
 using YamlDotNet.Serialization.NamingConventions;
-using File = System.IO.File;
 
 namespace SolnoNia.Server
 {
@@ -492,7 +491,7 @@ namespace SolnoNia.Server
             var doc = new DeserializerBuilder().IgnoreUnmatchedProperties().Build()
                 .Deserialize<Dictionary<string, Dictionary<string, object>>>(File.ReadAllText(file))
                 ?? new Dictionary<string, Dictionary<string, object>>();
-            var faction = new List<FactionDef>();
+            var factions = new List<FactionDef>();
             foreach (var kv in doc)
             {
                 var f = kv.Value;
@@ -518,9 +517,9 @@ namespace SolnoNia.Server
                     def.Buff = "kg_" + Slug(def.Buff);
                 }
                 def.FillDefaults();
-                faction.Add(def);
+                factions.Add(def);
             }
-            if (faction.Count > 0) Write("factions/kg_imported.yml", faction, "Factions from KG's Factions.yml");
+            if (factions.Count > 0) Write("factions/kg_imported.yml", factions, "Factions from KG's Factions.yml");
         }
 
         private static List<string> Strings(object v)

@@ -21,7 +21,7 @@ namespace SolnoNia.Server.Services
             if (table.DailyLimit > 0 && rolled >= table.DailyLimit)
                 return ServerHost.Fail($"You've rolled {table.DailyLimit} times today. Come back tomorrow.", coins);
             var resp = new Response { Ok = true };
-            if (!Payment.Charge(ctx, req, Math.Max(0, table.Price), resp, out var pay)) return pay;
+            if (!Payment.Charge(ctx, req, Math.Max(0, table.Price), resp, out var fail)) return fail;
             float total = loot.Sum(l => l.Weight);
             double roll = Rng.NextDouble() * total;
             var pick = loot.Last();
@@ -49,7 +49,7 @@ namespace SolnoNia.Server.Services
             var offer = npc.Buffs[req.Index];
             if (!ServerHost.HasKey(offer.Requires)) return ServerHost.Fail("You haven't earned that blessing yet.", coins);
             var resp = new Response { Ok = true };
-            if (!Payment.Charge(ctx, req, Math.Max(0, offer.Price), resp, out var pay)) return pay;
+            if (!Payment.Charge(ctx, req, Math.Max(0, offer.Price), resp, out var fail)) return fail;
             string effect = ServerHost.Config.Current.BuffEffectName(offer.Buff);
             resp.Actions.Add(new ClientAction { Kind = "buff", Arg = effect, Amount = Math.Max(1, offer.Seconds) });
             string name = ServerHost.Config.Current.GetBuff(offer.Buff)?.Name ?? offer.Buff;

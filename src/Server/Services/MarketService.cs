@@ -51,11 +51,11 @@ internal static class MarketService
         };
         W.Listings.Add(listing);
         ServerHost.Store.Audit(ctx.Name, $"market.list #{listing.Id} {item.Stack}x {item.Prefab} q{item.Quality} for {req.Price} (fee {fee})");
-        var rr = new Response { Ok = true, Message = $"Listed for {req.Price} coins.", State = State(ctx) };
-        var change = ServerHost.Coins((req.PaidFee) - fee);
+        var r = new Response { Ok = true, Message = $"Listed for {req.Price} coins.", State = State(ctx) };
+        var change = ServerHost.Coins(req.PaidFee - fee);
         if (change != null)
-            rr.Give.Add(change);
-        return rr;
+            r.Give.Add(change);
+        return r;
     }
 
     public static Response Buy(Ctx ctx, MarketBuyRequest req)

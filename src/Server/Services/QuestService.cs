@@ -90,7 +90,7 @@ namespace SolnoNia.Server.Services
                 return null;
             }
 
-            if (kind == "death")
+            if (death)
             {
                 // Every active quest hears about a death, whichever it is.
                 foreach (var a in ctx.Data.ActiveQuests.Values.ToList())

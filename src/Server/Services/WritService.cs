@@ -111,8 +111,7 @@ internal static class WritService
                 FirstKillUtc = rec?.FirstKillUtc,
                 FirstPlayers = rec?.FirstPlayers.ToList() ?? new List<string>()
             };
-            bool unverifiable;
-            row.HaveKey = Has(ctx, boss.Key, out unverifiable);
+            row.HaveKey = Has(ctx, boss.Key, out _);
             row.Blocked = Blocked(ctx, boss, previous, rec);
             view.Bosses.Add(row);
             previous = boss;
@@ -153,28 +152,28 @@ internal static class WritService
     {
         // The client took its money out already; if we refuse we must hand the attached items
         // back as well as the payment.
-        var issued = req?.Given ?? new List<ItemRecord>();
-        var atCost = issued.Concat(new[] { ServerHost.Coins(req?.PaidCoins ?? 0) }).ToArray();
-        if (!S.Enabled) return ServerHost.Fail("Boss writs are off on this server.", atCost);
+        var given = req?.Given ?? new List<ItemRecord>();
+        var refund = given.Concat(new[] { ServerHost.Coins(req?.PaidCoins ?? 0) }).ToArray();
+        if (!S.Enabled) return ServerHost.Fail("Boss writs are off on this server.", refund);
         var boss = S.Get(req?.Key);
-        if (boss == null) return ServerHost.Fail("No such writ.", atCost);
+        if (boss == null) return ServerHost.Fail("No such writ.", refund);
         SyncGlobalKeys();
 
         int idx = S.Bosses.IndexOf(boss);
         W.BossLedger.TryGetValue(boss.Key, out var rec);
         var blocked = Blocked(ctx, boss, idx > 0 ? S.Bosses[idx - 1] : null, rec);
-        if (blocked.Length > 0) return ServerHost.Fail(blocked, atCost);
+        if (blocked.Length > 0) return ServerHost.Fail(blocked, refund);
 
         // Items the writ costs on top of coins: the client only attaches them, the server
         // takes what is due and hands back the rest.
         var taken = new List<ItemRecord>();
         if (!string.IsNullOrEmpty(boss.Item) && boss.ItemAmount > 0)
         {
-            int have = issued.Where(g => string.Equals(g.Prefab, boss.Item, StringComparison.OrdinalIgnoreCase)).Sum(g => g.Stack);
+            int have = given.Where(g => string.Equals(g.Prefab, boss.Item, StringComparison.OrdinalIgnoreCase)).Sum(g => g.Stack);
             if (have < boss.ItemAmount)
-                return ServerHost.Fail($"The writ also costs {boss.ItemAmount}x {boss.Item}.", atCost);
+                return ServerHost.Fail($"The writ also costs {boss.ItemAmount}x {boss.Item}.", refund);
             int left = boss.ItemAmount;
-            foreach (var g in issued)
+            foreach (var g in given)
             {
                 if (!string.Equals(g.Prefab, boss.Item, StringComparison.OrdinalIgnoreCase) || left == 0) continue;
                 int n = Math.Min(left, g.Stack);
@@ -188,12 +187,12 @@ internal static class WritService
         if (!Payment.Charge(ctx, req, Math.Max(0, boss.Price), resp, out var fail))
         {
             // Refuse, but never destroy what they paid in: the client already cut this out.
-            fail.Give.AddRange(issued.Where(g => g.Stack > 0));
+            fail.Give.AddRange(given.Where(g => g.Stack > 0));
             fail.Give.AddRange(taken);
             return fail;
         }
 
-        resp.Give.AddRange(issued.Where(g => g.Stack > 0));
+        resp.Give.AddRange(given.Where(g => g.Stack > 0));
         var writ = new PendingWrit
         {
             Id = W.NextWritId++,

@@ -47,7 +47,6 @@ namespace SolnoNia.UI
 
             foreach (var b in _state.Bosses)
             {
-                var boss = b;
                 bool buyable = string.IsNullOrEmpty(b.Blocked);
                 rows.Add(new Row
                 {
@@ -55,7 +54,7 @@ namespace SolnoNia.UI
                     Icon = HasItemCost(b) ? InventoryHelper.Icon(b.Item) : null,
                     Label = $"{b.Name} — {Cost(b)}" + (buyable ? "" : $"  ({b.Blocked})"),
                     ButtonText = buyable ? "Buy" : null,
-                    OnClick = buyable ? _ => Buy(boss, pay) : (Action<int>)null,
+                    OnClick = buyable ? _ => Buy(b, pay) : (Action<int>)null,
                 });
                 rows.Add(new Row { Label = "   " + FirstDefeat(b) });
                 rows.Add(new Row { Label = b.HaveKey ? "   ✓ Your character holds this key." : "   Your character doesn't hold this key yet." });

@@ -90,7 +90,7 @@ namespace SolnoNia.UI
             PanelBuilder.Button(root, "X", Width - 70f, 18f, 46f, 38f, Close);
 
             float width;
-            RectTransform content = PanelBuilder.ScrollList(root, 20f, 66f, 800f, 584f, out width);
+            RectTransform content = PanelBuilder.ScrollList(root, 20f, 66f, Width - 40f, Height - 136f, out width);
 
             Header(content, width, "Identity");
             Field(content, width, "profile", "Profile id (which config file)", eff.Id);

@@ -22,7 +22,7 @@ namespace SolnoNia.UI
         private static GameObject _window;
         private static QuestDef _quest;   // the quest being edited; null while on the list
 
-        private static readonly Dictionary<string, InputField> F = new();
+        private static readonly Dictionary<string, InputField> Fields = new();
         private static readonly List<InputField[]> StepFields = new();
         private static readonly List<InputField[]> ItemFields = new();
 
@@ -54,7 +54,7 @@ namespace SolnoNia.UI
             UnityEngine.Object.Destroy(_window);
             _window = null;
             _quest = null;
-            F.Clear();
+            Fields.Clear();
             StepFields.Clear();
             ItemFields.Clear();
             _closedFrame = Time.frameCount;
@@ -77,7 +77,7 @@ namespace SolnoNia.UI
         private static void Build()
         {
             if (_window != null) UnityEngine.Object.Destroy(_window);
-            F.Clear();
+            Fields.Clear();
             StepFields.Clear();
             ItemFields.Clear();
 
@@ -113,7 +113,6 @@ namespace SolnoNia.UI
 
             foreach (var q in ClientState.Config.Quests.OrderBy(q => q.Giver).ThenBy(q => q.Name))
             {
-                var quest = q;
                 string giver = string.IsNullOrEmpty(q.Giver)
                     ? "dialogue only"
                     : ClientState.Config.GetProfile(q.Giver)?.Name ?? q.Giver;
@@ -121,7 +120,7 @@ namespace SolnoNia.UI
                 {
                     Label = $"{q.Name}   ({q.Id})   giver: {giver}   ·   {q.Steps.Count} step(s), {q.Repeat}",
                     ButtonText = "Edit",
-                    OnClick = _ => { _quest = Clone(quest); Build(); }
+                    OnClick = _ => { _quest = Clone(q); Build(); }
                 });
             }
 
@@ -137,8 +136,7 @@ namespace SolnoNia.UI
             PanelBuilder.Label(t, string.IsNullOrEmpty(q.Id) ? "New quest" : "Quest: " + q.Id,
                 20, 18, Width - 120, 40, 26, GUIManager.Instance.ValheimOrange, TextAnchor.MiddleCenter);
 
-            var scroll = PanelBuilder.ScrollList(t, 20, 66, Width - 40, Height - 136, out float w);
-            float cw = w;
+            var scroll = PanelBuilder.ScrollList(t, 20, 66, Width - 40, Height - 136, out float cw);
 
             Header(scroll, cw, "Basics");
             Field(scroll, cw, "id", "Id (letters, numbers, _ ; becomes the file name)", q.Id);
@@ -263,14 +261,14 @@ namespace SolnoNia.UI
 
         private static void Field(RectTransform c, float w, string key, string label, string value)
         {
-            F[key] = PanelBuilder.AddTextRow(c, w, label, value ?? "");
+            Fields[key] = PanelBuilder.AddTextRow(c, w, label, value ?? "");
         }
 
         // ------------------------------------------------------------------ helpers
 
         private static string V(string key)
         {
-            return F.TryGetValue(key, out var f) ? (f.text ?? "").Trim() : "";
+            return Fields.TryGetValue(key, out var f) ? (f.text ?? "").Trim() : "";
         }
 
         private static float Num(string s, float d)
@@ -349,7 +347,7 @@ namespace SolnoNia.UI
         private static void Collect()
         {
             var q = _quest;
-            if (q == null || F.Count == 0) return;
+            if (q == null || Fields.Count == 0) return;
 
             q.Id = V("id");
             q.Name = V("name");

@@ -98,15 +98,15 @@ namespace SolnoNia.UI
                 20f, 18f, Width - 120f, 40f, 28, GUIManager.Instance.ValheimOrange, TextAnchor.MiddleCenter);
             PanelBuilder.Button(parent, "X", Width - 70f, 18f, 46f, 38f, Close);
 
-            var list = PanelBuilder.ScrollList(parent, 20f, 70f, Width - 40f, Height - 90f, out float y);
+            var list = PanelBuilder.ScrollList(parent, 20f, 70f, Width - 40f, Height - 90f, out float rowWidth);
 
             if (state.Active.Count == 0)
-                PanelBuilder.AddRow(list, y, new Row { Label = "No active quests. Talk to a quest giver." });
+                PanelBuilder.AddRow(list, rowWidth, new Row { Label = "No active quests. Talk to a quest giver." });
 
             foreach (var quest in state.Active)
             {
                 var left = quest.ExpiresUtc.HasValue ? "  ·  " + Left(quest.ExpiresUtc.Value) : "";
-                PanelBuilder.AddRow(list, y, new Row
+                PanelBuilder.AddRow(list, rowWidth, new Row
                 {
                     Header = true,
                     Label = quest.Name + left,
@@ -116,7 +116,7 @@ namespace SolnoNia.UI
                         r => ClientState.Notify(r.Message)),
                 });
                 if (!string.IsNullOrEmpty(quest.Description))
-                    PanelBuilder.AddRow(list, y, new Row { Label = "   " + quest.Description });
+                    PanelBuilder.AddRow(list, rowWidth, new Row { Label = "   " + quest.Description });
 
                 foreach (var s in quest.Steps)
                 {
@@ -124,22 +124,22 @@ namespace SolnoNia.UI
                     // check at the turn-in, so it's advice, not a number to trust.
                     var have = QuestStepTypes.IsLive(s.Type) ? s.Have : Mathf.Min(s.Need, InventoryHelper.Count(s.Target));
                     var done = QuestStepTypes.IsLive(s.Type) ? s.Done : have >= s.Need;
-                    PanelBuilder.AddRow(list, y, new Row { Label = $"   {(done ? "✓" : "•")} {s.Text}   {have}/{s.Need}" });
+                    PanelBuilder.AddRow(list, rowWidth, new Row { Label = $"   {(done ? "✓" : "•")} {s.Text}   {have}/{s.Need}" });
                 }
 
                 // The giver's name, not its id — every label in the journal is in player words.
                 var giver = ClientState.Config?.GetProfile(quest.TurnIn)?.Name ?? quest.TurnIn;
                 if (!string.IsNullOrEmpty(giver))
-                    PanelBuilder.AddRow(list, y, new Row { Label = "   Hand in to " + giver });
+                    PanelBuilder.AddRow(list, rowWidth, new Row { Label = "   Hand in to " + giver });
             }
 
             if (state.Completed.Count > 0)
             {
-                PanelBuilder.AddRow(list, y, new Row { Header = true, Label = $"Completed ({state.Completed.Count})" });
+                PanelBuilder.AddRow(list, rowWidth, new Row { Header = true, Label = $"Completed ({state.Completed.Count})" });
                 foreach (var c in state.Completed.OrderByDescending(k => k.Value))
                 {
                     var name = ClientState.Config?.GetQuest(c.Key)?.Name ?? c.Key;
-                    PanelBuilder.AddRow(list, y, new Row { Label = $"   {name}  ·  {c.Value.ToLocalTime():d MMM}" });
+                    PanelBuilder.AddRow(list, rowWidth, new Row { Label = $"   {name}  ·  {c.Value.ToLocalTime():d MMM}" });
                 }
             }
         }

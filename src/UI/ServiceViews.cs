@@ -155,7 +155,6 @@ namespace SolnoNia.UI
 
             foreach (var c in categories)
             {
-                var category = c;
                 rows.Add(new Row
                 {
                     Label = "Send as: " + c,
@@ -165,7 +164,7 @@ namespace SolnoNia.UI
                         var pos = Player.m_localPlayer ? Player.m_localPlayer.transform.position : Vector3.zero;
                         ClientState.Send("feedback.submit", new FeedbackRequest
                         {
-                            Category = category, Text = text, X = pos.x, Z = pos.z,
+                            Category = c, Text = text, X = pos.x, Z = pos.z,
                         }, r =>
                         {
                             ClientState.Notify(r.Message);
@@ -186,13 +185,13 @@ namespace SolnoNia.UI
         {
             if (line.Length <= width) { yield return line; yield break; }
             var words = line.Split(' ');
-            var sb = "";
+            var current = "";
             foreach (var w in words)
             {
-                if (sb.Length + w.Length + 1 > width && sb.Length > 0) { yield return sb; sb = ""; }
-                sb = sb.Length == 0 ? w : sb + " " + w;
+                if (current.Length + w.Length + 1 > width && current.Length > 0) { yield return current; current = ""; }
+                current = current.Length == 0 ? w : current + " " + w;
             }
-            if (sb.Length > 0) yield return sb;
+            if (current.Length > 0) yield return current;
         }
     }
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using SolnoNia.Client;
 using SolnoNia.Shared;
-using Newtonsoft.Json.Linq;
 using UnityEngine;
 
 namespace SolnoNia.UI;
@@ -108,14 +107,13 @@ internal static class Views
             var why = QuestRules.Availability(q, state, ctx.HasKey, DateTime.UtcNow);
             if (why == "Already completed." || why == "Not unlocked yet.") continue;
 
-            var quest = q;
             rows.Add(new Row
             {
                 Header = true,
                 Label = q.Name + (why != null ? $"  ({why})" : ""),
                 ButtonText = why == null ? "Accept" : null,
                 OnClick = why == null ? _ => ClientState.Send("quest.accept",
-                    new QuestAcceptRequest { QuestId = quest.Id, ProfileId = p.Id }, OnQuest) : null,
+                    new QuestAcceptRequest { QuestId = q.Id, ProfileId = p.Id }, OnQuest) : null,
             });
             if (!string.IsNullOrEmpty(q.Description))
                 rows.Add(new Row { Label = "   " + q.Description });
@@ -134,7 +132,6 @@ internal static class Views
     {
         foreach (var active in QuestClient.State.Active)
         {
-            var quest = active;
             bool here = string.IsNullOrEmpty(active.TurnIn) || string.Equals(active.TurnIn, p.Id, StringComparison.OrdinalIgnoreCase);
             bool ready = here && QuestClient.CanTurnIn(active);
 
@@ -146,9 +143,9 @@ internal static class Views
                 OnClick = _ =>
                 {
                     if (ready)
-                        QuestClient.TurnIn(quest, p.Id, OnQuest);
+                        QuestClient.TurnIn(active, p.Id, OnQuest);
                     else
-                        ClientState.Send("quest.abandon", new QuestIdRequest { QuestId = quest.Id }, OnQuest);
+                        ClientState.Send("quest.abandon", new QuestIdRequest { QuestId = active.Id }, OnQuest);
                 },
             });
 
@@ -184,7 +181,7 @@ internal static class Views
 
     private static void OnMarket(Response r)
     {
-        if (r.State != null) _market = ((JToken)r.State).ToObject<MarketState>();
+        if (r.State != null) _market = r.State.ToObject<MarketState>();
         if (!string.IsNullOrEmpty(r.Message)) ClientState.Notify(r.Message);
         NpcPanel.Refresh();
     }
@@ -243,7 +240,6 @@ internal static class Views
                      .OrderBy(i => i.m_shared.m_name).ToList())
         {
             if (string.Equals(InventoryHelper.PrefabName(item), currency, StringComparison.OrdinalIgnoreCase)) continue;
-            var target = item;
             rows.Add(new Row
             {
                 Icon = item.GetIcon(),
@@ -259,7 +255,7 @@ internal static class Views
                         ClientState.Notify($"Listing costs a {fee} coin fee.");
                         return;
                     }
-                    var taken = InventoryHelper.TakeStack(target);
+                    var taken = InventoryHelper.TakeStack(item);
                     if (taken == null)
                     {
                         InventoryHelper.Give(ItemRecord.Plain(currency, fee));
@@ -358,7 +354,7 @@ internal static class Views
 
     private static void OnBank(Response r)
     {
-        if (r.State != null) _bank = ((JToken)r.State).ToObject<BankStateView>();
+        if (r.State != null) _bank = r.State.ToObject<BankStateView>();
         if (!string.IsNullOrEmpty(r.Message)) ClientState.Notify(r.Message);
         NpcPanel.Refresh();
     }
@@ -409,7 +405,6 @@ internal static class Views
 
         foreach (var item in vault)
         {
-            string item1 = item;
             string name = InventoryHelper.DisplayName(item);
             int stored = 0;
             _bank?.Items.TryGetValue(item, out stored);
@@ -424,10 +419,10 @@ internal static class Views
                 ButtonText = "Store",
                 OnClick = amount =>
                 {
-                    int taken = InventoryHelper.Take(item1, Math.Min(amount, InventoryHelper.Count(item1)));
+                    int taken = InventoryHelper.Take(item, Math.Min(amount, InventoryHelper.Count(item)));
                     if (taken < 1) return;
                     ClientState.Send("bank.deposit", new BankDepositRequest
-                    { Items = { ItemRecord.Plain(item1, taken) } }, OnBank);
+                    { Items = { ItemRecord.Plain(item, taken) } }, OnBank);
                 },
             });
             if (stored > 0)
@@ -440,7 +435,7 @@ internal static class Views
                     OnClick = amount =>
                     {
                         if (amount < 1) return;
-                        ClientState.Send("bank.withdraw", new BankWithdrawRequest { Item = item1, Amount = amount }, OnBank);
+                        ClientState.Send("bank.withdraw", new BankWithdrawRequest { Item = item, Amount = amount }, OnBank);
                     },
                 });
         }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using SolnoNia.Client;
 using SolnoNia.Shared;
 
@@ -29,9 +30,8 @@ namespace SolnoNia.UI
         {
             NpcRoles.Leaderboard => (ClientState.Config?.Settings.Leaderboard.Categories ?? new List<string>())
                     .Count == 0 ? new[] { "Leaderboard" }
-                : System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(
-                    ClientState.Config.Settings.Leaderboard.Categories,
-                    c => char.ToUpper(c[0]) + c.Substring(1))),
+                : ClientState.Config.Settings.Leaderboard.Categories
+                    .Select(c => char.ToUpper(c[0]) + c.Substring(1)).ToArray(),
             NpcRoles.Transmog => new[] { "Looks" },
             _ => null,
         };

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Newtonsoft.Json.Linq;
 using SolnoNia.Net;
 using SolnoNia.Shared;
 using SolnoNia.UI;
@@ -81,7 +80,7 @@ namespace SolnoNia.Client
             switch (env.Op)
             {
                 case "config":
-                    Config = ((JToken)env.Data).ToObject<ConfigBundle>(Newtonsoft.Json.JsonSerializer.Create(new Newtonsoft.Json.JsonSerializerSettings { ObjectCreationHandling = Newtonsoft.Json.ObjectCreationHandling.Replace }));
+                    Config = env.Data.ToObject<ConfigBundle>(Newtonsoft.Json.JsonSerializer.Create(new Newtonsoft.Json.JsonSerializerSettings { ObjectCreationHandling = Newtonsoft.Json.ObjectCreationHandling.Replace }));
                     foreach (var p in Config.Profiles) p.FillDefaults();
                     ConfigVersion++;
                     Log.Info($"Received config: {Config.Profiles.Count} NPC profiles");
@@ -95,20 +94,20 @@ namespace SolnoNia.Client
                     break;
 
                 case "npcs":
-                    Npcs = ((JToken)env.Data).ToObject<NpcListMessage>()?.Npcs ?? new List<NpcInfo>();
+                    Npcs = env.Data.ToObject<NpcListMessage>()?.Npcs ?? new List<NpcInfo>();
                     Npc.NpcPins.Apply(Npcs);
                     break;
 
                 case "state":
-                    QuestClient.SetState(((JToken)env.Data).ToObject<PlayerStateView>());
+                    QuestClient.SetState(env.Data.ToObject<PlayerStateView>());
                     break;
 
                 case "factions":
-                    FactionClient.SetMembers(((JToken)env.Data).ToObject<FactionMembersMessage>());
+                    FactionClient.SetMembers(env.Data.ToObject<FactionMembersMessage>());
                     break;
 
                 case "resp":
-                    HandleResponse(env, ((JToken)env.Data).ToObject<Response>());
+                    HandleResponse(env, env.Data.ToObject<Response>());
                     break;
             }
         }

@@ -224,8 +224,8 @@ namespace SolnoNia.Client
         {
             if (__instance != Player.m_localPlayer || go == null) return true;
 
-            ItemDrop id = go.GetComponent<ItemDrop>();
-            if (id == null || !FactionClient.PickupBlocked(InventoryHelper.PrefabName(id.m_itemData))) return true;
+            ItemDrop drop = go.GetComponent<ItemDrop>();
+            if (drop == null || !FactionClient.PickupBlocked(InventoryHelper.PrefabName(drop.m_itemData))) return true;
 
             __result = false;
             return false;

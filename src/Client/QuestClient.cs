@@ -43,15 +43,15 @@ namespace SolnoNia.Client
             }, null);
         }
 
-        static float _nextExplored;
+        static float _nextExploredReport;
 
         public static void TickExplored()
         {
-            if (Minimap.instance == null || Player.m_localPlayer == null || Time.time < _nextExplored)
+            if (Minimap.instance == null || Player.m_localPlayer == null || Time.time < _nextExploredReport)
             {
                 return;
             }
-            _nextExplored = Time.time + 60f;
+            _nextExploredReport = Time.time + 60f;
             var explored = Minimap.instance.m_explored;
             if (explored == null || explored.Length == 0)
             {
@@ -74,17 +74,17 @@ namespace SolnoNia.Client
         }
 
         static readonly HashSet<string> ExploreSent = new();
-        static float _nextExplore;
+        static float _nextExploreCheck;
 
         public static void Tick()
         {
             TickExplored();
             var player = Player.m_localPlayer;
-            if (player == null || Time.time < _nextExplore)
+            if (player == null || Time.time < _nextExploreCheck)
             {
                 return;
             }
-            _nextExplore = Time.time + 1f;
+            _nextExploreCheck = Time.time + 1f;
             Vector3 pos = player.transform.position;
             foreach (var q in State.Active)
             {
@@ -126,9 +126,9 @@ namespace SolnoNia.Client
             return true;
         }
 
-        public static System.Collections.Generic.List<ItemRecord> CollectFor(ActiveQuestView q)
+        public static List<ItemRecord> CollectFor(ActiveQuestView q)
         {
-            var taken = new System.Collections.Generic.List<ItemRecord>();
+            var taken = new List<ItemRecord>();
             if (q == null)
             {
                 return taken;

@@ -21,9 +21,9 @@ namespace SolnoNia.Npc
 
         public static void Discovered(NpcComponent npc)
         {
-            var z = npc.Zdo;
-            if (z == null) return;
-            if (Seen.Add(Key(z.m_uid.UserID, z.m_uid.ID)))
+            var zdo = npc.Zdo;
+            if (zdo == null) return;
+            if (Seen.Add(Key(zdo.m_uid.UserID, zdo.m_uid.ID)))
                 _dirty = true;
         }
 

@@ -11,7 +11,7 @@ namespace SolnoNia.Npc
         public const string HammerName = "TSN_NpcHammer";
         public const string TableName = "_TSNNpcTable";
 
-        public static readonly int PrefabHash = StringExtensionMethods.GetStableHashCode(PrefabName);
+        public static readonly int PrefabHash = PrefabName.GetStableHashCode();
 
         private static bool _created;
 

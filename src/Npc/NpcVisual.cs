@@ -202,20 +202,20 @@ namespace SolnoNia.Npc
 
         private static void ApplyLook(VisEquipment vis, NpcProfile profile, int modelIndex, Built built)
         {
-            var a = profile.Look;
+            var look = profile.Look;
             vis.SetModel(modelIndex);
-            vis.SetHelmetItem(Prefab(a.Helmet));
-            vis.SetChestItem(Prefab(a.Chest));
-            vis.SetLegItem(Prefab(a.Legs));
-            vis.SetShoulderItem(Prefab(a.Cape), 0);
-            vis.SetLeftItem(Prefab(a.LeftHand), 0);
-            vis.SetRightItem(Prefab(a.RightHand));
-            vis.SetLeftBackItem(Prefab(a.LeftBack), 0);
-            vis.SetRightBackItem(Prefab(a.RightBack));
-            vis.SetHairItem(Prefab(a.Hair));
-            vis.SetBeardItem(Prefab(a.Beard));
-            if (TryColor(a.HairColor, out var hair)) vis.SetHairColor(Utils.ColorToVec3(hair));
-            if (TryColor(a.SkinColor, out var skin)) vis.SetSkinColor(Utils.ColorToVec3(skin));
+            vis.SetHelmetItem(Prefab(look.Helmet));
+            vis.SetChestItem(Prefab(look.Chest));
+            vis.SetLegItem(Prefab(look.Legs));
+            vis.SetShoulderItem(Prefab(look.Cape), 0);
+            vis.SetLeftItem(Prefab(look.LeftHand), 0);
+            vis.SetRightItem(Prefab(look.RightHand));
+            vis.SetLeftBackItem(Prefab(look.LeftBack), 0);
+            vis.SetRightBackItem(Prefab(look.RightBack));
+            vis.SetHairItem(Prefab(look.Hair));
+            vis.SetBeardItem(Prefab(look.Beard));
+            if (TryColor(look.HairColor, out var hair)) vis.SetHairColor(Utils.ColorToVec3(hair));
+            if (TryColor(look.SkinColor, out var skin)) vis.SetSkinColor(Utils.ColorToVec3(skin));
 
             int pose = profile.Behaviour.CraftingPose;
             if (pose >= 0 && built.Has("crafting")) built.Animator.SetInteger("crafting", Mathf.Clamp(pose, 0, 3));

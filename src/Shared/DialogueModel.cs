@@ -109,13 +109,12 @@ namespace SolnoNia.Shared
 
         public static float Float(object v, float fallback = 0f)
         {
-            float f;
-            return float.TryParse(Str(v), NumberStyles.Float, CultureInfo.InvariantCulture, out f) ? f : fallback;
+            return float.TryParse(Str(v), NumberStyles.Float, CultureInfo.InvariantCulture, out float f) ? f : fallback;
         }
 
         public static float Float(object map, string key, float fallback = 0f) => Float(Get(map, key), fallback);
 
-        public static int Int(object v, int fallback = 0) => (int)Math.Round(Float(v, (float)fallback));
+        public static int Int(object v, int fallback = 0) => (int)Math.Round(Float(v, fallback));
 
         public static int Int(object map, string key, int fallback = 0) => Int(Get(map, key), fallback);
 

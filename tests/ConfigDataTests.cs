@@ -11,7 +11,7 @@ using Xunit;
 
 namespace SolnoNia.Tests
 {
-    /// <summary>Jobs 2 and 3: config reload (watcher, tsn reload, keep-last-good) and the world's save data.</summary>
+    /// <summary>Config reload (watcher, tsn reload, keep-last-good) and the world's save data.</summary>
     public class ConfigDataTests : TestWorld
     {
         private string Pack(string file) => Path.Combine(Config, "SolnoNia", file);

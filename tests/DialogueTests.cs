@@ -6,7 +6,7 @@ using Xunit;
 
 namespace SolnoNia.Tests
 {
-    /// <summary>Job 8: dialogue nodes and choices, conditions as the window shows them, actions, openShop.</summary>
+    /// <summary>Dialogue nodes and choices, conditions as the window shows them, actions, openShop.</summary>
     public class DialogueTests : TestWorld
     {
         private const string Sage = @"id: sage

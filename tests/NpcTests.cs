@@ -10,7 +10,7 @@ using Xunit;
 
 namespace SolnoNia.Tests
 {
-    /// <summary>Jobs 4-7: placing NPCs, the NPC in the world, the NPC editor, the stock and destinations editor.</summary>
+    /// <summary>Placing NPCs, the NPC in the world, the NPC editor, the stock and destinations editor.</summary>
     public class NpcTests : TestWorld
     {
         private static NpcComponent Npc(string text) => GameWorld.FindNpc(text)?.GetComponent<NpcComponent>();
@@ -38,7 +38,7 @@ namespace SolnoNia.Tests
         public void NonAdminRegisterIsRefusedAndTheirNpcDeleted()
         {
             var peer = ZNet.instance.AddPeer(42, "Mallory", "steam_mallory", 4242);
-            var zdo = ZDOMan.instance.CreateNewZDO(new Vector3(5f, 30f, 5f), NpcPrefabs.PrefabHash);
+            var zdo = ZDOMan.instance.CreateNewZDO(new Vector3(5f, ZoneSystem.GroundHeight, 5f), NpcPrefabs.PrefabHash);
             zdo.SetOwner(42);
             GameWorld.Frames(2);
             Assert.NotNull(ZNetScene.instance.FindInstance(zdo));

@@ -10,7 +10,7 @@ using static SolnoNia.Tests.ServiceTests;
 
 namespace SolnoNia.Tests
 {
-    /// <summary>Jobs 13-15: quests, the journal and the quest designer; the availability and repeat rules.</summary>
+    /// <summary>Quests, the journal and the quest designer; the availability and repeat rules.</summary>
     public class QuestTests : TestWorld
     {
         private static Response Accept(string id, string giver) =>

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace SolnoNia.Tests
 {
-    /// <summary>Jobs 17-21: buffer, info, feedback, leaderboard and transmog NPCs, used through their windows.</summary>
+    /// <summary>Buffer, info, feedback, leaderboard and transmog NPCs, used through their windows.</summary>
     public class ServiceNpcTests : TestWorld
     {
         private static int Coins() => Player.m_localPlayer.GetInventory().CountItems("$item_coins");
@@ -99,15 +99,15 @@ namespace SolnoNia.Tests
 
             for (int i = 0; i < 200 && !arrived.IsCompleted; i++) { GameWorld.Frames(1); Thread.Sleep(10); }
             Assert.True(arrived.IsCompleted, "the webhook got no POST");
-            var request = arrived.Result;
-            Assert.Equal("POST", request.Request.HttpMethod);
-            Assert.Equal("/hook", request.Request.Url.AbsolutePath);
-            string body = new StreamReader(request.Request.InputStream).ReadToEnd();
+            var context = arrived.Result;
+            Assert.Equal("POST", context.Request.HttpMethod);
+            Assert.Equal("/hook", context.Request.Url.AbsolutePath);
+            string body = new StreamReader(context.Request.InputStream).ReadToEnd();
             Assert.Contains("**Bug** from **Astrid**", body);
             Assert.Contains("The gate is broken", body);
             Assert.Contains("\"allowed_mentions\":{\"parse\":[]}", body);
-            request.Response.StatusCode = 204;
-            request.Response.Close();
+            context.Response.StatusCode = 204;
+            context.Response.Close();
             GameWorld.Frames(3);
 
             string log = File.ReadAllText(Path.Combine(Config, "SolnoNia", "data", "TestWorld.feedback.log"));

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace SolnoNia.Tests
 {
-    /// <summary>Jobs 9-12 and 16: marketplace, payment, trader, banker, teleporter, gambler.</summary>
+    /// <summary>Marketplace, payment, trader, banker, teleporter, gambler.</summary>
     public class ServiceTests : TestWorld
     {
         // ---- helpers shared with QuestTests ----
@@ -42,7 +42,7 @@ namespace SolnoNia.Tests
         internal static int Has(string prefab) => InventoryHelper.Count(prefab);
         internal static int Given(Response r, string prefab) => r.Give.Where(i => i.Prefab == prefab).Sum(i => i.Stack);
 
-        // ---- Marketplace (job 9) ----
+        // ---- Marketplace ----
 
         [Fact]
         public void MarketListThroughTheWindowSellsToAnotherPlayerWithTaxAndThePayoutIsCollected()
@@ -174,7 +174,7 @@ namespace SolnoNia.Tests
             Assert.Equal(95, Me.PayoutCoins);
         }
 
-        // ---- Trader (job 10) ----
+        // ---- Trader ----
 
         [Fact]
         public void TraderSellsThroughTheWindowAndBuysInLots()
@@ -228,7 +228,7 @@ namespace SolnoNia.Tests
             Assert.Contains("1 time(s) a day", r.Message);
         }
 
-        // ---- Banker (job 11) ----
+        // ---- Banker ----
 
         [Fact]
         public void BankerKeepsCoinsWithAWithdrawFeeAndVaultItems()
@@ -275,7 +275,7 @@ namespace SolnoNia.Tests
             Assert.Equal(132, Send("bank.state", null).State.ToObject<BankStateView>().Coins);
         }
 
-        // ---- Teleporter (job 12) ----
+        // ---- Teleporter ----
 
         [Fact]
         public void TeleporterSendsThePlayerForAPriceButNotWithOre()
@@ -317,7 +317,7 @@ namespace SolnoNia.Tests
             Assert.True(Send("tp.go", Go(2, 50)).Ok);
         }
 
-        // ---- Gambler (job 16) ----
+        // ---- Gambler ----
 
         [Fact]
         public void GamblerRollsForAPriceUpToTheDailyLimit()

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace SolnoNia.Tests
 {
-    /// <summary>Jobs 22 and 23: factions (dialogue, tsn faction and what membership does) and territories.</summary>
+    /// <summary>Factions (dialogue, tsn faction and what membership does) and territories.</summary>
     public class WorldRulesTests : TestWorld
     {
         private static Player Me => Player.m_localPlayer;
@@ -101,7 +101,7 @@ namespace SolnoNia.Tests
             Assert.Equal(1, Me.GetInventory().CountItems("$item_stone"));
 
             // A fellow Warden (no friendly fire) can't be hurt, even with PvP on; once they leave, they can.
-            var peer = ZNet.instance.AddPeer(55, "Bjarki", "steam_55", 555, new Vector3(900f, 30f, 2f));
+            var peer = ZNet.instance.AddPeer(55, "Bjarki", "steam_55", 555, new Vector3(900f, ZoneSystem.GroundHeight, 2f));
             Ask(peer, "hello");
             Run("tsn faction Bjarki join wardens");
             Me.SetPVP(true);

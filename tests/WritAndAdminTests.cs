@@ -8,7 +8,7 @@ using Xunit;
 
 namespace SolnoNia.Tests
 {
-    /// <summary>Jobs 24-27: boss writs at the chronicler, the KG importer, tsn examples and the console helpers.</summary>
+    /// <summary>Boss writs at the chronicler, the KG importer, tsn examples and the console helpers.</summary>
     public class WritAndAdminTests : TestWorld
     {
         private static readonly string[] Bosses = { "Eikthyr", "The Elder", "Bonemass", "Moder", "Yagluth", "The Queen", "Fader" };

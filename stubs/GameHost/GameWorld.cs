@@ -268,17 +268,17 @@ namespace GameHost
             }
             var vis = me.m_visEquipment;
             if (vis != null)
-                lines.Add($"Worn (as shown): helmet {Slot(vis.m_helmetItem)}, chest {Slot(vis.m_chestItem)}, legs {Slot(vis.m_legItem)}, "
-                          + $"cape {Slot(vis.m_shoulderItem)}, right hand {Slot(vis.m_rightItem)}, left hand {Slot(vis.m_leftItem)}, utility {Slot(vis.m_utilityItem)}");
+                lines.Add($"Worn (as shown): helmet {OrDash(vis.m_helmetItem)}, chest {OrDash(vis.m_chestItem)}, legs {OrDash(vis.m_legItem)}, "
+                          + $"cape {OrDash(vis.m_shoulderItem)}, right hand {OrDash(vis.m_rightItem)}, left hand {OrDash(vis.m_leftItem)}, utility {OrDash(vis.m_utilityItem)}");
             var effects = me.GetSEMan().GetStatusEffects();
             lines.Add("Status effects: " + (effects.Count == 0 ? "-" : string.Join(", ",
                 effects.Select(se => Show(se.m_name) + (se.m_ttl > 0 ? $" ({se.GetRemaningTime():0}s)" : "")))));
-            lines.Add("Character keys: " + Slot(string.Join(", ", me.GetUniqueKeys().OrderBy(k => k))));
-            lines.Add("World keys: " + Slot(string.Join(", ", ZoneSystem.instance.GetGlobalKeys())));
+            lines.Add("Character keys: " + OrDash(string.Join(", ", me.GetUniqueKeys().OrderBy(k => k))));
+            lines.Add("World keys: " + OrDash(string.Join(", ", ZoneSystem.instance.GetGlobalKeys())));
             return string.Join("\n", lines);
         }
 
-        private static string Slot(string s) => string.IsNullOrEmpty(s) ? "-" : s;
+        private static string OrDash(string s) => string.IsNullOrEmpty(s) ? "-" : s;
 
         /// <summary>The NPC in the world whose hover name or profile id contains the text (an exact match first).</summary>
         public static GameObject FindNpc(string text)

@@ -76,7 +76,7 @@ namespace UnityEngine
             }
         }
 
-        internal static void Destroyed(Component c)
+        internal static void MarkDestroyed(Component c)
         {
             if (c.Destroyed) return;
             if (c is MonoBehaviour b)

@@ -64,11 +64,8 @@ namespace UnityEngine
         {
             if (original is GameObject go) return go.Clone(parent, place);
             if (original is Component c) { var g = c.gameObject.Clone(parent, place); return g.GetComponent(c.GetType()); }
-            var o = (Object)original.MemberwiseCloneObject();
-            return o;
+            return (Object)original.MemberwiseClone();
         }
-
-        private object MemberwiseCloneObject() { var o = (Object)MemberwiseClone(); return o; }
     }
 
     public class ScriptableObject : Object
@@ -131,7 +128,7 @@ namespace UnityEngine
         internal void RemoveComponent(Component c)
         {
             if (!_components.Remove(c)) return;
-            Frame.Destroyed(c);
+            Frame.MarkDestroyed(c);
         }
 
         internal IEnumerable<Component> Components => _components;
@@ -166,7 +163,7 @@ namespace UnityEngine
         {
             if (Destroyed) return;
             foreach (Transform child in transform.Children.ToList()) child.gameObject.DestroyNow();
-            foreach (var c in _components.ToList()) { _components.Remove(c); Frame.Destroyed(c); }
+            foreach (var c in _components.ToList()) { _components.Remove(c); Frame.MarkDestroyed(c); }
             transform.SetParent(null);
             Destroyed = true;
             Frame.Roots.Remove(this);
@@ -195,8 +192,7 @@ namespace UnityEngine
             foreach (var c in _components)
             {
                 if (c is Transform) continue;
-                var cc = c.CloneTo(copy);
-                map[c] = cc;
+                map[c] = c.CloneTo(copy);
             }
             foreach (Transform child in transform)
             {
@@ -276,7 +272,6 @@ namespace UnityEngine
             Frame.Step(co);
             return co;
         }
-
 
         internal override void ResetCopy()
         {

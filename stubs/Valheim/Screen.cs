@@ -199,8 +199,6 @@ public class Chat : Terminal
 
     public void ClearNpcText(GameObject talker) => m_npcTexts.RemoveAll(t => t.m_talker == talker);
 
-    /// <summary>What the talker is saying now, or null.</summary>
-
     private void Update()
     {
         foreach (var t in m_npcTexts) t.m_ttl -= Time.deltaTime;
